@@ -58,8 +58,8 @@ namespace LanmeZa.Services
                 if (!string.IsNullOrEmpty(clientId)) filtres["client_id"] = clientId;
                 var liste = await _client.SelectAsync<AppelSupabase>(
                     "appels",
-                    select: "*,client:clients(*),dossier:dossiers(id,titre,statut)",
-                    filtres: filtres,
+                    columns: "*,client:clients(*),dossier:dossiers(id,titre,statut)",
+                    filters: filtres,
                     order: "date_appel.desc");
                 // Clearing happens only after the fetch succeeds, so a failed request leaves the
                 // previous list on screen.
