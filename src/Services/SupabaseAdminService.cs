@@ -34,6 +34,19 @@ public static class SupabaseAdminService
     }
 
     /// <summary>
+    /// Crée le compte de connexion d'un nouvel employé via `smart-action` et
+    /// renvoie son identifiant, qui sert aussi d'id à sa ligne utilisateurs.
+    /// </summary>
+    public static async Task<string> CreateUserAsync(string email, string password)
+    {
+        var json = await SupabaseClient.Shared.InvokeFunctionAsync("smart-action",
+            new { action = "create_user", email, password });
+        ThrowIfEdgeError(json);
+        using var doc = JsonDocument.Parse(json!);
+        return doc.RootElement.GetProperty("id").GetString()!;
+    }
+
+    /// <summary>
     /// La fonction `smart-action` peut renvoyer un corps `{"error": "..."}` —
     /// c'est alors le seul indicateur d'échec, converti ici en exception.
     /// </summary>

@@ -15,6 +15,8 @@ public sealed partial class DocumentAjoutPage : Page
     public DocumentAjoutPage()
     {
         InitializeComponent();
+        // "Tous" is the list's filter, not a category of its own.
+        CategorieBox.ItemsSource = DocumentStore.Categories.Skip(1).ToList();
     }
 
     private async void OnChoisirFichierClick(object sender, RoutedEventArgs e)

@@ -338,7 +338,7 @@ public sealed partial class EmployeDetailPage : Page
             // Dividers go only between rows, never after the last one.
             if (i < conges.Count - 1)
             {
-                pile.Children.Add(TortadorUI.Divider(this, indent: 14));
+                pile.Children.Add(TortadorUI.Divider(this, leftInset: 14));
             }
         }
 

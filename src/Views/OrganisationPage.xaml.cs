@@ -78,7 +78,7 @@ public sealed partial class OrganisationPage : Page
             {
                 Padding = new Thickness(18, 7, 18, 7),
                 Background = TortadorUI.Brush(selected
-                    ? SettingsStore.AccentHex(SettingsStore.Current.Accent)
+                    ? TortadorUI.Hex(SettingsStore.AccentHex(SettingsStore.Current.Accent))
                     : ThemePalette.CardBackground(this)),
                 BorderBrush = TortadorUI.Brush(ThemePalette.CardBorder(this)),
                 BorderThickness = new Thickness(1),
