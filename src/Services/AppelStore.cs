@@ -110,8 +110,8 @@ namespace LanmeZa.Services
             try
             {
                 await _client.UpdateAsync("appels", "id", appelId, new { dossier_id = dossierId, update_local_timestamp = DateTime.UtcNow.ToString("o") });
-                // Recharge pour compléter le dossier embarqué.
-                await ChargerAsync();
+                // Recharge pour compléter le dossier embarqué, dans le même périmètre.
+                await ChargerAsync(PerimetreClientId);
             }
             catch (Exception ex) { ErrorMessage = "Erreur: " + ex.Message; }
         }

@@ -68,8 +68,8 @@ public static class DevisPdfService
                             row.RelativeItem(3).Text(l.Description);
                             row.RelativeItem(1).AlignCenter().Text(l.Quantite.ToString("F2", culture));
                             row.RelativeItem(1).AlignRight().Text(EuroFormat(l.PrixUnitaire, culture));
-                            // VAT rate printed with no decimals, so 5.5 shows as "6".
-                            row.RelativeItem(1).AlignCenter().Text(l.Tva.ToString("F0", culture));
+                            // VAT rate as entered: 20 shows "20", 5.5 shows "5.5".
+                            row.RelativeItem(1).AlignCenter().Text(l.Tva.ToString("0.##", culture));
                             row.RelativeItem(1).AlignRight().Text(EuroFormat(l.TotalHT, culture));
                         });
                     }

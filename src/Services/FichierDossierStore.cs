@@ -65,8 +65,8 @@ public sealed partial class FichierDossierStore : ObservableObject
                 cabinet_id = cabinetId,
                 nom,
                 storage_path = chemin,
-                taille = (long)octets.Length,
-                mime_type = mime
+                taille_octets = (long)octets.Length,
+                type_mime = mime
             });
 
             // The list is reloaded rather than patched, so the new row appears with its

@@ -11,7 +11,10 @@ namespace LanmeZa.Services;
 /// </summary>
 public sealed class RealtimeClient : IAsyncDisposable
 {
-    private const string Hote = "realtime-projet.example";
+    /// <summary>
+    /// The server that SupabaseClient's setting names, over WebSocket: https gives wss, http ws.
+    /// </summary>
+    private static string Hote => SupabaseClient.Shared.UrlBase.Replace("https://", "wss://").Replace("http://", "ws://");
     private readonly string _anonKey, _table, _topic;
 
     private ClientWebSocket? _socket;
@@ -53,7 +56,7 @@ public sealed class RealtimeClient : IAsyncDisposable
             try
             {
                 var socket = new ClientWebSocket();
-                var url = new Uri($"wss://{Hote}/realtime/v1/websocket?apikey={_anonKey}&vsn=1.0.0");
+                var url = new Uri($"{Hote}/realtime/v1/websocket?apikey={_anonKey}&vsn=1.0.0");
                 await socket.ConnectAsync(url, jeton);
                 // Published only after ConnectAsync succeeds, so EnvoyerAsync and EstConnecte
                 // never see a half-open socket.

@@ -17,6 +17,8 @@ public static class StockageLocal
     private static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
+        // Only the stored fields: display properties (brushes, formatted texts) are computed.
+        IgnoreReadOnlyProperties = true,
         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
     };
 

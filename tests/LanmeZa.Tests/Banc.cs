@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using LanmeZa.Services;
@@ -38,6 +39,32 @@ public static class Banc
 
     /// <summary>In-process only, as the stand-in allows: never over HTTP.</summary>
     public static void AbonnementActif(bool actif) => Serveur.DefinirChamp("cabinets", CabinetId, "actif", actif);
+
+    /// <summary>
+    /// A sign-in of another program than this one (a colleague's), over HTTP beside the program's
+    /// SupabaseClient: its access token, or null when refused.
+    /// </summary>
+    public static async Task<string?> JetonAsync(string email, string motDePasse)
+    {
+        using var http = new HttpClient();
+        var reponse = await http.PostAsJsonAsync(Serveur.Url + "/auth/v1/token?grant_type=password", new { email, password = motDePasse });
+        return reponse.IsSuccessStatusCode ? (await reponse.Content.ReadFromJsonAsync<JsonObject>())!["access_token"]!.GetValue<string>() : null;
+    }
+
+    /// <summary>What a colleague's own program does: inserts a row on its own session.</summary>
+    public static async Task InsererEnTantQueAsync(string email, string motDePasse, string table, object ligne)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", await JetonAsync(email, motDePasse));
+        (await http.PostAsJsonAsync($"{Serveur.Url}/rest/v1/{table}", ligne)).EnsureSuccessStatusCode();
+    }
+
+    /// <summary>Waits, at most five seconds, for something a live update brings.</summary>
+    public static async Task<bool> AttendreAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        return condition();
+    }
 
     /// <summary>Signs the manager in through the program's own sign-in, on an active firm.</summary>
     public static async Task ConnecterGerantAsync()

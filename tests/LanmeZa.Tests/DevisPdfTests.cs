@@ -44,6 +44,8 @@ public class DevisPdfTests
         Assert.Contains("F-2026-042", texte);
         Assert.Contains("Tenue comptable", texte);
         Assert.Contains("Durand SARL", texte);
+        // The rate as entered, not rounded to 6.
+        Assert.Contains("(5.5)", texte);
         // HT 450 + 100, TVA 90 + 5.50, TTC 645.50.
         Assert.Contains("Total HT : 550.00", texte);
         Assert.Contains("TVA : 95.50", texte);
