@@ -135,21 +135,20 @@ namespace QuestPDF.Fluent
 
     internal sealed class Colonne(ColumnDescriptor descripteur) : Element
     {
-        private IEnumerable<Conteneur> Visibles(Mise mise, double largeur)
-            => descripteur.Elements.Where(e => e.Contenu != null);
+        private IEnumerable<Conteneur> Visibles => descripteur.Elements.Where(e => e.Contenu != null);
 
         public override double Hauteur(Mise mise, double largeur)
         {
-            var hauteurs = Visibles(mise, largeur).Select(e => e.Hauteur(mise, largeur)).ToList();
+            var hauteurs = Visibles.Select(e => e.Hauteur(mise, largeur)).ToList();
             return hauteurs.Sum() + Math.Max(0, hauteurs.Count - 1) * descripteur.Espacement;
         }
 
         public override double LargeurNaturelle(Mise mise, double largeurMax)
-            => Visibles(mise, largeurMax).Select(e => e.LargeurNaturelle(mise, largeurMax)).DefaultIfEmpty(0).Max();
+            => Visibles.Select(e => e.LargeurNaturelle(mise, largeurMax)).DefaultIfEmpty(0).Max();
 
         public override void Dessiner(Mise mise, double x, double y, double largeur)
         {
-            foreach (var e in Visibles(mise, largeur))
+            foreach (var e in Visibles)
             {
                 e.Dessiner(mise, x, y, largeur);
                 y += e.Hauteur(mise, largeur) + descripteur.Espacement;

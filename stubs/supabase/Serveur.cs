@@ -340,7 +340,7 @@ public sealed class Serveur
             if (col is "select" or "order") continue;
             var filtre = valeurs.ToString();
             if (!filtre.StartsWith("eq.")) return null;
-            lignes = lignes.Where(l => Texte(l[col]) == filtre[3..]).ToList();
+            lignes = lignes.Where(l => Texte(l[col]) == filtre[3..]);
         }
         return lignes.ToList();
     }
