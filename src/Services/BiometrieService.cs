@@ -1,12 +1,10 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 
 using Windows.Security.Credentials.UI;
-using WinRT;
 using WinRT.Interop;
 
 namespace LanmeZa.Services
@@ -103,28 +101,12 @@ namespace LanmeZa.Services
                 // A desktop app must pass a window handle so the Hello dialog is attached to the
                 // main window; without that window the check returns false.
                 var hwnd = WindowNative.GetWindowHandle(App.MainAppWindow);
-                var interop = UserConsentVerifier.As<IUserConsentVerifierInterop>();
-                // The interface ID tells the COM call which async interface to return; FromAbi
-                // then wraps the returned pointer as that type.
-                var iid = typeof(Windows.Foundation.IAsyncOperation<UserConsentVerificationResult>).GUID;
-                var operation = interop.RequestVerificationForWindowAsync(hwnd, message, ref iid);
-                var result = await MarshalInterface<Windows.Foundation.IAsyncOperation<UserConsentVerificationResult>>.FromAbi(operation);
+                // UserConsentVerifierInterop, de la projection du SDK Windows, est la manière d'appeler
+                // RequestVerificationForWindowAsync depuis une app de bureau.
+                var result = await UserConsentVerifierInterop.RequestVerificationForWindowAsync(hwnd, message);
                 return result == UserConsentVerificationResult.Verified;
             }
             catch { return false; }
-        }
-
-        // Interface COM "IUserConsentVerifierInterop" — la seule manière d'appeler
-        // UserConsentVerifier.RequestVerificationForWindowAsync depuis une app de bureau.
-        [ComImport]
-        [Guid("39E050C3-4E74-441A-8DC0-B81104DF949C")]
-        [InterfaceType(ComInterfaceType.InterfaceIsIInspectable)]
-        private interface IUserConsentVerifierInterop
-        {
-            IntPtr RequestVerificationForWindowAsync(
-                [In] IntPtr appWindow,
-                [In, MarshalAs(UnmanagedType.HString)] string message,
-                [In] ref Guid riid);
         }
     }
 }

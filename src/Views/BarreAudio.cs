@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using LanmeZa.Services;
 
@@ -38,8 +39,9 @@ public sealed class BarreAudio : UserControl
             // from seeking back into the player.
             if (_deplacementUtilisateur) LecteurAudio.Partage.Chercher(e.NewValue);
         };
-        _curseur.PointerPressed += (_, _) => _deplacementUtilisateur = true;
-        _curseur.PointerReleased += (_, _) => _deplacementUtilisateur = false;
+        // The Slider handles its own pointer events, so these handlers ask for handled ones too.
+        _curseur.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => _deplacementUtilisateur = true), true);
+        _curseur.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler((_, _) => _deplacementUtilisateur = false), true);
         // Losing capture without a release would otherwise leave the flag set, which blocks
         // position updates and makes every refresh seek.
         _curseur.PointerCaptureLost += (_, _) => _deplacementUtilisateur = false;
