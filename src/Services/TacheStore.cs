@@ -48,12 +48,14 @@ public sealed partial class TacheStore : ObservableObject
     {
         var cabinetId = AuthManager.Shared.CabinetId;
         if (string.IsNullOrEmpty(cabinetId)) { ErrorMessage = "Cabinet introuvable"; return false; }
+        // The pickers give local clock time; the pages read the column back as UTC, so it is
+        // written as UTC.
         var champs = new
         {
             cabinet_id = cabinetId,
             titre,
             notes,
-            deadline = deadline.ToString("o"),
+            deadline = deadline.ToUniversalTime().ToString("o"),
             priorite,
             statut,
             client_id = clientId

@@ -32,6 +32,9 @@ public static class Banc
         // LocalApplicationData is read from XDG_DATA_HOME here: settings, session and local
         // collections all land in the temporary folder.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DossierDonnees);
+        // The firm's zone, east of UTC, so that a local time written without its offset shows.
+        Environment.SetEnvironmentVariable("TZ", "Europe/Paris");
+        TimeZoneInfo.ClearCachedData();
         Serveur = Serveur.DemarrerAsync("http://127.0.0.1:0").GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("LANMEZA_SUPABASE_URL", Serveur.Url);
         Environment.SetEnvironmentVariable("LANMEZA_SUPABASE_ANON_KEY", "cle-anon-tests");

@@ -1,3 +1,4 @@
+using System.Globalization;
 using LanmeZa.Services;
 using Xunit;
 
@@ -15,7 +16,7 @@ public class CalendrierFiscalTests
 
         Assert.True(await store.AjouterAsync("Relance TVA", "appeler", echeance, "Haute", "À faire", null));
         var tache = Assert.Single(store.Taches, t => t.Titre == "Relance TVA");
-        Assert.Equal(echeance, DateTime.Parse(tache.Deadline!));
+        Assert.Equal(echeance, CommeLesPages(tache.Deadline!));
 
         Assert.True(await store.ModifierAsync(tache.Id, "Relance TVA", "fait", echeance, "Haute", "Terminée", null));
         await store.ChargerAsync();
@@ -24,6 +25,24 @@ public class CalendrierFiscalTests
         Assert.True(await store.SupprimerAsync(tache.Id));
         await store.ChargerAsync();
         Assert.DoesNotContain(store.Taches, t => t.Id == tache.Id);
+    }
+
+    /// <summary>As TachesPage, TacheFormPage and EstEnRetard read a deadline: UTC, then local time.</summary>
+    private static DateTime CommeLesPages(string deadline)
+        => DateTime.Parse(deadline, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToLocalTime();
+
+    [Fact]
+    public async Task Une_tache_passee_de_30_minutes_est_en_retard()
+    {
+        await Banc.ConnecterGerantAsync();
+        var store = TacheStore.Shared;
+
+        // As the form's pickers give it (DateTimeOffset.DateTime): local clock time, no kind.
+        var ilYA30Minutes = DateTimeOffset.Now.AddMinutes(-30).DateTime;
+        Assert.True(await store.AjouterAsync("Appel Roux", null, ilYA30Minutes, "Normale", "À faire", null));
+        var tache = Assert.Single(store.Taches, t => t.Titre == "Appel Roux");
+        Assert.True(tache.EstEnRetard);
+        Assert.True(await store.SupprimerAsync(tache.Id));
     }
 
     [Fact]
