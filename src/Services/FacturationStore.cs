@@ -232,7 +232,7 @@ public sealed partial class FacturationStore : ObservableObject
                 dossier_id = source.DossierId,
                 montant_ht = source.TotalHT,
                 montant_ttc = source.TotalTTC,
-                linked_devis_id = source.Id
+                document_origine_id = source.Id
             });
             var doc = docs.FirstOrDefault();
             if (doc is null) return null;

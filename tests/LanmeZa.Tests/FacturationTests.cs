@@ -44,6 +44,7 @@ public class FacturationTests
         var facture = await _store.ConvertirEnFactureAsync(relu);
         Assert.Equal(("Facture", "Brouillon"), (facture!.Type, facture.Statut));
         Assert.StartsWith("F-", facture.Numero);
+        Assert.Equal(relu.Id, facture.DocumentOrigineId);
         Assert.Equal(2, (await _store.ChargerLignesAsync(facture.Id)).Count);
 
         var copie = await _store.DupliquerAsync(relu);
