@@ -53,7 +53,7 @@ public sealed partial class DossierStore : ObservableObject
         finally { IsLoading = false; }
     }
 
-    public async Task<bool> AjouterAsync(string titre, string? clientId, string? description, string statut, string? responsable, DateTime? echeance, List<string> piecesManquantes)
+    public async Task<bool> AjouterAsync(string titre, string? clientId, string? description, string statut, string? responsable, DateTime? echeance, List<string> piecesManquantes, string? notes)
     {
         if (string.IsNullOrEmpty(_cabinetId)) { return false; }
         var auth = AuthManager.Shared;
@@ -73,7 +73,8 @@ public sealed partial class DossierStore : ObservableObject
             statut,
             responsable,
             echeance = echeance?.ToString("o"),
-            pieces_manquantes = piecesManquantes.Count > 0 ? piecesManquantes : null
+            pieces_manquantes = piecesManquantes.Count > 0 ? piecesManquantes : null,
+            notes
         };
 
         try
@@ -87,11 +88,12 @@ public sealed partial class DossierStore : ObservableObject
         catch (Exception e) { ErrorMessage = "Erreur d'ajout: " + e.Message; return false; }
     }
 
-    public async Task<bool> ModifierAsync(string id, string titre, string? description, string statut, string? responsable, DateTime? echeance, List<string>? piecesManquantes, string? notes)
+    public async Task<bool> ModifierAsync(string id, string titre, string? clientId, string? description, string statut, string? responsable, DateTime? echeance, List<string>? piecesManquantes, string? notes)
     {
         if (string.IsNullOrEmpty(_cabinetId)) { ErrorMessage = "Cabinet introuvable"; return false; }
         var payload = new
         {
+            client_id = clientId,
             titre,
             description,
             statut,

@@ -37,6 +37,9 @@ public sealed partial class DossierDetailPage : Page
     {
         base.OnNavigatedTo(e);
         _dossier = e.Parameter as DossierSupabase;
+        // Back from the form, the parameter is still the object first given: the store holds the
+        // saved copy.
+        if (_dossier != null) _dossier = _store.Dossiers.FirstOrDefault(d => d.Id == _dossier.Id) ?? _dossier;
         if (_dossier is DossierSupabase dossier)
         {
             // The view mode is read from the saved settings so the last choice between grid and
@@ -201,10 +204,11 @@ public sealed partial class DossierDetailPage : Page
         var ok = await _store.ModifierAsync(
             _dossier.Id,
             _dossier.Titre,
+            _dossier.ClientId,
             _dossier.Description,
             _dossier.Statut,
             _dossier.Responsable,
-            null,
+            DateTime.TryParse(_dossier.Echeance, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var echeance) ? echeance : null,
             pieces,
             _dossier.Notes);
         if (!ok)

@@ -136,11 +136,9 @@ public sealed partial class DossierFormPage : Page
 
         ErrorText.Visibility = Visibility.Collapsed;
 
-        // Editing never passes the client id, so a client changed in the box is not saved;
-        // creating never passes notes.
         var ok = _existing != null
-            ? await _store.ModifierAsync(_existing.Id, titre, description, statut, responsable, echeance, _pieces, notes)
-            : await _store.AjouterAsync(titre, client.Id, description, statut, responsable, echeance, _pieces);
+            ? await _store.ModifierAsync(_existing.Id, titre, client.Id, description, statut, responsable, echeance, _pieces, notes)
+            : await _store.AjouterAsync(titre, client.Id, description, statut, responsable, echeance, _pieces, notes);
 
         if (ok)
         {
@@ -171,6 +169,9 @@ public sealed partial class DossierFormPage : Page
             // A failed delete keeps the page open without showing any error.
             var ok = await _store.SupprimerAsync(_existing.Id);
             if (ok)
+                Frame.GoBack();
+            // As ClientDetailPage does: landing on the deleted dossier's own page, leave it too.
+            if (ok && Frame.CanGoBack && Frame.CurrentSourcePageType == typeof(DossierDetailPage))
                 Frame.GoBack();
         }
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using LanmeZa.Services;
 using Xunit;
 
@@ -40,20 +41,29 @@ public class ClientsDossiersTests
         await _dossiers.ChargerAsync(Banc.CabinetId);
         foreach (var d in _dossiers.Dossiers.ToList()) await _dossiers.SupprimerAsync(d.Id);
 
-        Assert.True(await _dossiers.AjouterAsync("Bilan 2026", client.Id, "bilan", "En cours", "Camille", new DateTime(2027, 3, 31), new List<string> { "Relevés" }));
+        Assert.True(await _dossiers.AjouterAsync("Bilan 2026", client.Id, "bilan", "En cours", "Camille", new DateTime(2027, 3, 31), new List<string> { "Relevés" }, "note"));
         var dossier = Assert.Single(_dossiers.Dossiers);
-        Assert.Equal("Hugo Blanc", dossier.Client?.NomComplet);
+        Assert.Equal(("Hugo Blanc", "note"), (dossier.Client?.NomComplet, dossier.Notes));
         Assert.Equal(new[] { "Relevés" }, dossier.PiecesManquantes);
+        var echeance = dossier.Echeance;
 
-        // Missing pieces: the detail page saves the new list through ModifierAsync.
-        Assert.True(await _dossiers.ModifierAsync(dossier.Id, "Bilan 2026", "bilan", "Urgent", "Camille", null, new List<string> { "Relevés", "Factures" }, "note"));
+        // Missing pieces: the detail page sends the dossier back with its own due date.
+        Assert.True(await _dossiers.ModifierAsync(dossier.Id, dossier.Titre!, dossier.ClientId, dossier.Description, "Urgent", dossier.Responsable,
+            DateTime.Parse(echeance!, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal), new List<string> { "Relevés", "Factures" }, dossier.Notes));
         dossier = Assert.Single(_dossiers.Dossiers);
         Assert.Equal(("Urgent", "note"), (dossier.Statut, dossier.Notes));
         Assert.Equal(new[] { "Relevés", "Factures" }, dossier.PiecesManquantes);
+        Assert.Equal(DateTime.Parse(echeance!), DateTime.Parse(dossier.Echeance!));
+
+        // The form's edit saves the client chosen in its box.
+        await _clients.AjouterAsync("Noir", "Zoé", "", "", "", "En cours", "", "");
+        var autre = _clients.Clients.First(c => c.Nom == "Noir");
+        Assert.True(await _dossiers.ModifierAsync(dossier.Id, "Bilan 2026", autre.Id, "bilan", "Urgent", "Camille", null, new List<string>(), "note"));
+        Assert.Equal("Zoé Noir", Assert.Single(_dossiers.Dossiers).Client?.NomComplet);
 
         while (_dossiers.Dossiers.Count < AuthManager.Shared.MaxDossiers)
-            Assert.True(await _dossiers.AjouterAsync($"Dossier {_dossiers.Dossiers.Count}", client.Id, null, "En cours", null, null, new List<string>()));
-        Assert.False(await _dossiers.AjouterAsync("De trop", client.Id, null, "En cours", null, null, new List<string>()));
+            Assert.True(await _dossiers.AjouterAsync($"Dossier {_dossiers.Dossiers.Count}", client.Id, null, "En cours", null, null, new List<string>(), null));
+        Assert.False(await _dossiers.AjouterAsync("De trop", client.Id, null, "En cours", null, null, new List<string>(), null));
         Assert.StartsWith("Limite de la formule atteinte : 5 dossier(s) maximum.", _dossiers.ErrorMessage);
 
         Assert.True(await _dossiers.SupprimerAsync(dossier.Id));
