@@ -34,6 +34,9 @@ public sealed partial class MessagesStore : ObservableObject
     /// <summary>État de la connexion temps réel.</summary>
     public event Action<bool>? EtatTempsReel;
 
+    /// <summary>La connexion temps réel est ouverte, pour la page qui revient sans événement.</summary>
+    public bool TempsReelConnecte => _tempsReel?.EstConnecte == true;
+
     public ObservableCollection<Conversation> Conversations { get; } = new();
     public ObservableCollection<ChatMessageRecord> Messages { get; } = new();
 
@@ -206,19 +209,16 @@ public sealed partial class MessagesStore : ObservableObject
                 });
             }
 
-            // With no exchanges yet, every colleague except me is listed so a first message can be
-            // started.
-            if (construites.Count == 0)
+            // Every colleague I have not exchanged with yet is listed too, so a first message can
+            // be started.
+            construites.AddRange(users.Where(u => u.Id != myId && !parInterlocuteur.ContainsKey(u.Id)).Select(u => new Conversation
             {
-                construites = users.Where(u => u.Id != myId).Select(u => new Conversation
-                {
-                    Id = u.Id,
-                    Contact = FullName(u.Prenom, u.Nom),
-                    DernierMessage = "Nouvelle conversation",
-                    DateDernierMessage = DateTime.MinValue,
-                    NonLus = 0,
-                }).ToList();
-            }
+                Id = u.Id,
+                Contact = FullName(u.Prenom, u.Nom),
+                DernierMessage = "Nouvelle conversation",
+                DateDernierMessage = DateTime.MinValue,
+                NonLus = 0,
+            }));
 
             // Newest first; conversations with no date (MinValue) fall to the end and are ordered
             // by name, ignoring case.

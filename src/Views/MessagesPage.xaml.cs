@@ -39,6 +39,8 @@ public sealed partial class MessagesPage : Page
         // populated list.
         _store.Attacher(DispatcherQueue);
         _store.EtatTempsReel += SurEtatTempsReel;
+        // A connection already open from an earlier visit sends no new event: show its state now.
+        SurEtatTempsReel(_store.TempsReelConnecte);
         _store.Messages.CollectionChanged += SurMessagesChanges;
         _store.Conversations.CollectionChanged += SurConversationsChangees;
         await ChargerConversationsAsync();
