@@ -121,6 +121,23 @@ public sealed partial class CompteDetailPage : Page
         }
     }
 
+    private async void OnSupprimerClick(object sender, RoutedEventArgs e)
+    {
+        if (_compte is null) return;
+        var dialog = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = "Supprimer ce compte ?",
+            Content = $"« {_compte.BanqueAffichee} » et ses transactions seront supprimés définitivement.",
+            PrimaryButtonText = "Supprimer",
+            CloseButtonText = "Annuler",
+            DefaultButton = ContentDialogButton.Close
+        };
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+        // BanquePage lists the store's accounts, so the deleted one is gone when it shows again.
+        if (await _store.SupprimerCompteAsync(_compte.Id)) Frame.GoBack();
+    }
+
     private async void OnTogglePointee(object sender, RoutedEventArgs e)
     {
         if (sender is not CheckBox chk) return;
