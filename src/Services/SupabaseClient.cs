@@ -27,6 +27,10 @@ public sealed class SupabaseClient
 
     private readonly HttpClient _http = new();
     private SupabaseSession? _session;
+    /// <summary>When the access token stops being valid, from the session's expires_in.</summary>
+    private DateTime _expiration;
+    /// <summary>One refresh at a time: the server takes each refresh token only once.</summary>
+    private readonly SemaphoreSlim _rafraichissement = new(1, 1);
 
     /// <summary>Adresse du serveur, sans barre finale ; RealtimeClient s'y connecte aussi.</summary>
     public string UrlBase { get; }
@@ -110,8 +114,25 @@ public sealed class SupabaseClient
     private async Task GarderSessionAsync(SupabaseSession session)
     {
         _session = session;
+        _expiration = DateTime.UtcNow.AddSeconds(session.ExpiresIn);
         Directory.CreateDirectory(Path.GetDirectoryName(FichierSession)!);
         await File.WriteAllTextAsync(FichierSession, JsonSerializer.Serialize(session));
+    }
+
+    /// <summary>
+    /// Once the access token has expired, the refresh token is exchanged for a new session, kept
+    /// as sign-in keeps it; a refused exchange fails the call that needed it.
+    /// </summary>
+    private async Task RafraichirSiExpireAsync()
+    {
+        if (_session == null || DateTime.UtcNow < _expiration) return;
+        await _rafraichissement.WaitAsync();
+        try
+        {
+            if (_session != null && DateTime.UtcNow >= _expiration)
+                await GarderSessionAsync(await DemanderJetonAsync("refresh_token", new { refresh_token = _session.RefreshToken }));
+        }
+        finally { _rafraichissement.Release(); }
     }
 
     private void OublierSession()
@@ -193,6 +214,7 @@ public sealed class SupabaseClient
 
     public async Task<bool> UploadFileAsync(string bucket, string path, byte[] contenu, string contentType)
     {
+        await RafraichirSiExpireAsync();
         using var requete = Requete(HttpMethod.Post, $"/storage/v1/object/{bucket}/{CheminStockage(path)}");
         requete.Content = new ByteArrayContent(contenu);
         requete.Content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
@@ -242,6 +264,8 @@ public sealed class SupabaseClient
     private async Task<HttpResponseMessage> EnvoyerAsync(HttpMethod methode, string chemin, object? corps,
         bool representation = false, string? jeton = null)
     {
+        // Auth's own calls carry the anon key and need no session.
+        if (jeton == null) await RafraichirSiExpireAsync();
         using var requete = Requete(methode, chemin, jeton);
         if (representation) requete.Headers.Add("Prefer", "return=representation");
         if (corps != null)

@@ -18,10 +18,13 @@ public sealed class Serveur
     private readonly Dictionary<string, List<JsonObject>> _tables = new();
     private readonly Dictionary<string, JsonObject> _defauts = new();
     private readonly List<Compte> _comptes = new();
-    private readonly Dictionary<string, string> _jetons = new();          // jeton d'accès → compte
+    private readonly Dictionary<string, (string Compte, DateTime Fin)> _jetons = new(); // jeton d'accès → compte, fin de validité
     private readonly Dictionary<string, string> _rafraichissements = new(); // jeton de rafraîchissement → compte
     private readonly Dictionary<string, (byte[] Octets, string Type)> _objets = new();
     private readonly List<Abonne> _abonnes = new();
+
+    /// <summary>Lifetime of a new access token (expires_in); in-process only, so that a test can shorten it.</summary>
+    public TimeSpan DureeJeton { get; set; } = TimeSpan.FromHours(1);
 
     public WebApplication Application { get; private set; } = null!;
     /// <summary>Adresse effectivement écoutée (le port 0 en choisit un libre).</summary>
@@ -116,7 +119,7 @@ public sealed class Serveur
             lock (_verrou)
             {
                 if (CompteDe(ctx) is not { } id) return NonAutorise();
-                foreach (var j in _jetons.Where(j => j.Value == id).Select(j => j.Key).ToList()) _jetons.Remove(j);
+                foreach (var j in _jetons.Where(j => j.Value.Compte == id).Select(j => j.Key).ToList()) _jetons.Remove(j);
                 foreach (var r in _rafraichissements.Where(r => r.Value == id).Select(r => r.Key).ToList()) _rafraichissements.Remove(r);
                 return Results.NoContent();
             }
@@ -268,7 +271,7 @@ public sealed class Serveur
                         return Results.Json(new { success = true });
                     case "delete_user" when compte != null:
                         _comptes.Remove(compte);
-                        foreach (var j in _jetons.Where(j => j.Value == compte.Id).Select(j => j.Key).ToList()) _jetons.Remove(j);
+                        foreach (var j in _jetons.Where(j => j.Value.Compte == compte.Id).Select(j => j.Key).ToList()) _jetons.Remove(j);
                         foreach (var r in _rafraichissements.Where(r => r.Value == compte.Id).Select(r => r.Key).ToList()) _rafraichissements.Remove(r);
                         return Results.Json(new { success = true });
                     case "reset_password" or "delete_user":
@@ -297,24 +300,30 @@ public sealed class Serveur
     {
         var acces = Guid.NewGuid().ToString("N");
         var rafraichissement = Guid.NewGuid().ToString("N");
-        _jetons[acces] = compte.Id;
+        _jetons[acces] = (compte.Id, DateTime.UtcNow + DureeJeton);
         _rafraichissements[rafraichissement] = compte.Id;
         return new JsonObject
         {
             ["access_token"] = acces,
             ["token_type"] = "bearer",
-            ["expires_in"] = 3600,
+            ["expires_in"] = (int)DureeJeton.TotalSeconds,
             ["refresh_token"] = rafraichissement,
             ["user"] = new JsonObject { ["id"] = compte.Id, ["email"] = compte.Email },
         };
     }
 
-    /// <summary>The signed-in account behind the bearer token; the anon key alone is not one.</summary>
+    /// <summary>
+    /// The signed-in account behind the bearer token; the anon key alone is not one, nor a token
+    /// whose lifetime is past.
+    /// </summary>
     private string? CompteDe(HttpContext ctx)
     {
         var entete = ctx.Request.Headers.Authorization.ToString();
-        return entete.StartsWith("Bearer ") && _jetons.TryGetValue(entete[7..], out var id) ? id : null;
+        return entete.StartsWith("Bearer ") ? CompteDuJeton(entete[7..]) : null;
     }
+
+    private string? CompteDuJeton(string jeton)
+        => _jetons.TryGetValue(jeton, out var j) && j.Fin > DateTime.UtcNow ? j.Compte : null;
 
     private static IResult Erreur(int statut, string code, string message)
         => Results.Json(new { error = code, error_description = message, message }, statusCode: statut);
@@ -429,7 +438,7 @@ public sealed class Serveur
             {
                 switch (Texte(message["event"]))
                 {
-                    case "phx_join" when _jetons.ContainsKey(Texte(message["payload"]?["access_token"]) ?? ""):
+                    case "phx_join" when CompteDuJeton(Texte(message["payload"]?["access_token"]) ?? "") != null:
                         abonne.Sujets.Add(sujet);
                         break;
                     case "phx_join":

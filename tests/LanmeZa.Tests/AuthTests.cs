@@ -69,6 +69,28 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task Un_jeton_expire_est_renouvele_et_la_nouvelle_session_gardee()
+    {
+        Banc.Serveur.DureeJeton = TimeSpan.FromSeconds(1);
+        try
+        {
+            await _auth.DeconnecterAsync();
+            await Banc.ConnecterGerantAsync();
+            var premier = SupabaseClient.Shared.JetonCourant;
+            await Task.Delay(1500);
+
+            await ClientStore.Shared.ChargerAsync();
+            Assert.Null(ClientStore.Shared.ErrorMessage);
+            Assert.NotEqual(premier, SupabaseClient.Shared.JetonCourant);
+
+            // A new start exchanges the refresh token on disk; the server takes only the newest.
+            await _auth.VerifierSessionAsync();
+            Assert.True(_auth.EstConnecte);
+        }
+        finally { Banc.Serveur.DureeJeton = TimeSpan.FromHours(1); }
+    }
+
+    [Fact]
     public async Task Une_session_restauree_sur_un_cabinet_inactif_est_fermee()
     {
         await Banc.ConnecterGerantAsync();
