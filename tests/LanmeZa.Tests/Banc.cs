@@ -21,6 +21,7 @@ public static class Banc
     public const string ComptableId = "a1f0c6d2-0002-4b7e-9c1a-000000000002";
     public const string ComptableEmail = "julien.petit@cabinet.example";
     public const string ComptableMotDePasse = "Comptable-2026";
+    public const string StagiaireId = "a1f0c6d2-0003-4b7e-9c1a-000000000003";
 
     public static Serveur Serveur { get; private set; } = null!;
     public static string DossierDonnees { get; private set; } = "";

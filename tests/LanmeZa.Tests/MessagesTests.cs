@@ -20,7 +20,7 @@ public class MessagesTests
         Assert.Equal(("Julien Petit", "Le bilan Blanc est prêt"), (conversation.Contact, conversation.DernierMessage));
         Assert.True(conversation.NonLus >= 2);
         // A colleague never written to stays reachable beside the exchanges.
-        Assert.Equal("Nouvelle conversation", Assert.Single(_store.Conversations, c => c.Id == "a1f0c6d2-0003-4b7e-9c1a-000000000003").DernierMessage);
+        Assert.Equal("Nouvelle conversation", Assert.Single(_store.Conversations, c => c.Id == Banc.StagiaireId).DernierMessage);
 
         // Opening the conversation marks what was received as read.
         _store.ConversationOuverte = Banc.ComptableId;
