@@ -31,10 +31,12 @@ namespace LanmeZa.Services
         [ObservableProperty] private string errorMessage;
 
         /// <summary>
-        /// Set once the full list has been read; later calls reuse the copy in memory instead of
-        /// reading again.
+        /// Set once the full list has been read; later calls for the same cabinet reuse the copy in
+        /// memory instead of reading again.
         /// </summary>
         private bool _transactionsChargees;
+        /// <summary>The cabinet whose list is in memory: another one signed in reads its own.</summary>
+        private string? _cabinetTransactions;
 
         private BanqueStore() { }
 
@@ -169,12 +171,11 @@ namespace LanmeZa.Services
 
         private async Task ChargerToutesTransactionsAsync()
         {
-            if (_transactionsChargees)
+            var cabinetId = AuthManager.Shared.CabinetId;
+            if (_transactionsChargees && _cabinetTransactions == cabinetId)
                 return;
 
-            var cabinetId = AuthManager.Shared.CabinetId;
-            // Without a cabinet nothing is read and the flag stays false, so the next call tries
-            // again.
+            // Without a cabinet nothing is read, so the next call with one reads its list.
             if (string.IsNullOrEmpty(cabinetId))
                 return;
 
@@ -184,6 +185,7 @@ namespace LanmeZa.Services
             _toutesTransactions.Clear();
             _toutesTransactions.AddRange(transactions);
             _transactionsChargees = true;
+            _cabinetTransactions = cabinetId;
         }
 
         private async Task<bool> EnregistrerTransactionsAsync()

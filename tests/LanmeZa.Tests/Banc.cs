@@ -22,6 +22,10 @@ public static class Banc
     public const string ComptableEmail = "julien.petit@cabinet.example";
     public const string ComptableMotDePasse = "Comptable-2026";
     public const string StagiaireId = "a1f0c6d2-0003-4b7e-9c1a-000000000003";
+    // The other firm of the seed, with its manager.
+    public const string AutreCabinetId = "c0a8e7b4-0002-4d2f-8e3a-000000000002";
+    public const string AutreGerantEmail = "hugo.durand@durand.example";
+    public const string AutreGerantMotDePasse = "Durand-2026";
 
     public static Serveur Serveur { get; private set; } = null!;
     public static string DossierDonnees { get; private set; } = "";

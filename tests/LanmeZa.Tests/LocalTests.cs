@@ -41,6 +41,35 @@ public class LocalTests
     }
 
     [Fact]
+    public async Task Un_autre_cabinet_connecte_ensuite_ne_garde_que_ses_transactions()
+    {
+        await Banc.ConnecterGerantAsync();
+        var store = BanqueStore.Shared;
+        await store.ChargerComptesAsync();
+        Assert.True(await store.AjouterCompteAsync("Banque Martin", "000456", "", "", 0, ""));
+        var compteMartin = store.Comptes.Single(c => c.Numero == "000456");
+        Assert.True(await store.AjouterTransactionAsync(compteMartin.Id, "Virement Martin", 10, isDebit: false, new DateTime(2026, 12, 3), pointee: false));
+
+        // The other firm signs in on the same machine.
+        await AuthManager.Shared.DeconnecterAsync();
+        Banc.Serveur.DefinirChamp("cabinets", Banc.AutreCabinetId, "actif", true);
+        await AuthManager.Shared.ConnecterAsync(Banc.AutreGerantEmail, Banc.AutreGerantMotDePasse);
+        Assert.Equal(Banc.AutreCabinetId, AuthManager.Shared.CabinetId);
+        await store.ChargerComptesAsync();
+        Assert.True(await store.AjouterCompteAsync("Banque Durand", "000789", "", "", 0, ""));
+        var compteDurand = store.Comptes.Single();
+        Assert.True(await store.AjouterTransactionAsync(compteDurand.Id, "Virement Durand", 20, isDebit: false, new DateTime(2026, 12, 4), pointee: false));
+
+        var fichierDurand = Path.Combine(StockageLocal.RacineCabinet(Banc.AutreCabinetId), "transactions.json");
+        Assert.DoesNotContain("Virement Martin", await File.ReadAllTextAsync(fichierDurand));
+
+        Assert.True(await store.SupprimerCompteAsync(compteDurand.Id));
+        await Banc.ConnecterGerantAsync();
+        await store.ChargerComptesAsync();
+        Assert.True(await store.SupprimerCompteAsync(compteMartin.Id));
+    }
+
+    [Fact]
     public async Task Un_document_s_ajoute_avec_son_fichier_se_telecharge_et_se_supprime()
     {
         await Banc.ConnecterGerantAsync();
