@@ -58,10 +58,13 @@ public sealed partial class FacturationStore : ObservableObject
         // Any type other than "Facture" or "Devis" gets the prefix A.
         var prefix = type == "Facture" ? "F" : type == "Devis" ? "D" : "A";
         var year = DateTime.Now.Year;
-        // The sequence counts the documents of this type in the loaded list, whatever their year,
-        // so the result depends on ChargerAsync having run first. Example: with 4 invoices loaded,
+        // The sequence follows the highest number of this type in the loaded list, whatever its
+        // year, so a deleted document never hands its number on to a new one; the result depends
+        // on ChargerAsync having run first. Example: with F-2025-004 the highest invoice loaded,
         // GenererNumero("Facture") in 2025 gives F-2025-005.
-        var count = Documents.Count(d => d.Type == type) + 1;
+        var count = Documents.Where(d => d.Type == type)
+            .Select(d => int.TryParse(d.Numero?[(d.Numero.LastIndexOf('-') + 1)..], out var n) ? n : 0)
+            .DefaultIfEmpty(0).Max() + 1;
         return $"{prefix}-{year}-{count:D3}";
     }
 
@@ -238,8 +241,12 @@ public sealed partial class FacturationStore : ObservableObject
             if (doc is null) return null;
 
             // Copie les lignes (réutilise celles de la source, sinon recharge)
+            ErrorMessage = null;
             var lignesSource = source.Lignes.Count > 0 ? source.Lignes : await ChargerLignesAsync(source.Id);
             if (lignesSource.Count > 0) await EnregistrerLignesAsync(doc.Id, lignesSource);
+            // Lines that could not be read or written leave an invoice without them: it is
+            // removed and the failure reported, with the lines' own message.
+            if (ErrorMessage != null) { await SupprimerAsync(doc.Id); return null; }
 
             doc.Type = "Facture";
             doc.Statut = "Brouillon";
@@ -283,8 +290,11 @@ public sealed partial class FacturationStore : ObservableObject
             var doc = docs.FirstOrDefault();
             if (doc is null) return null;
 
+            ErrorMessage = null;
             var lignesSource = source.Lignes.Count > 0 ? source.Lignes : await ChargerLignesAsync(source.Id);
             if (lignesSource.Count > 0) await EnregistrerLignesAsync(doc.Id, lignesSource);
+            // As for a conversion: a copy whose lines were not saved is removed, and reported.
+            if (ErrorMessage != null) { await SupprimerAsync(doc.Id); return null; }
 
             doc.Type = source.Type;
             doc.Statut = "Brouillon";

@@ -85,6 +85,10 @@ public class FacturationTests
         Assert.Equal(encaisse + 120, _store.TotalEncaisse, 6);
         Assert.Equal(enAttente + 60, _store.TotalEnAttente, 6);
 
-        foreach (var doc in new[] { payee, envoyee, devis }) await _store.SupprimerAsync(doc.Id);
+        // A deleted invoice's number is not handed to the next one while a later one holds it.
+        Assert.True(await _store.SupprimerAsync(payee.Id));
+        Assert.NotEqual(envoyee.Numero, _store.GenererNumero("Facture"));
+
+        foreach (var doc in new[] { envoyee, devis }) await _store.SupprimerAsync(doc.Id);
     }
 }
