@@ -46,8 +46,8 @@ public sealed partial class RdvStore : ObservableObject
                 columns: "id,date,heure,nom_client,telephone,statut,utilisateur_id",
                 new Dictionary<string, string> { ["cabinet_id"] = cabinetId });
             Rdvs.Clear();
-            // The collection is updated from whatever thread the caller runs on; when polling,
-            // that is a thread-pool thread.
+            // The collection is updated on the thread the caller resumes on; polling stays on the
+            // thread that started it, the page's.
             foreach (var r in lignes) Rdvs.Add(r);
             RdvsChanges?.Invoke(this, EventArgs.Empty);
         }
@@ -58,11 +58,14 @@ public sealed partial class RdvStore : ObservableObject
     public void DemarrerPolling(string cabinetId)
     {
         // Cancels any previous loop so only one poller runs at a time; the local cts is captured
-        // so a later restart cannot confuse the loops.
+        // so a later restart cannot confuse the loops. The loop is not moved to the thread pool:
+        // its awaits come back to the caller's (UI) context, where the bound collection may change.
         ArreterPolling();
         var cts = new CancellationTokenSource();
         _polling = cts;
-        _ = Task.Run(async () =>
+        _ = BoucleAsync();
+
+        async Task BoucleAsync()
         {
             while (!cts.IsCancellationRequested)
             {
@@ -77,7 +80,7 @@ public sealed partial class RdvStore : ObservableObject
                 catch (TaskCanceledException) { break; }
                 catch { }
             }
-        }, cts.Token);
+        }
     }
 
     public void ArreterPolling() { _polling?.Cancel(); _polling = null; }
