@@ -20,6 +20,10 @@ public sealed class RealtimeClient : IAsyncDisposable
     private ClientWebSocket? _socket;
     private CancellationTokenSource? _annulation;
     private int _ref;
+    /// <summary>The session's newest token: every join, reconnections included, carries it.</summary>
+    private string _jetonAcces = "";
+    /// <summary>One send at a time on the socket: heartbeat, join and token refresh share it.</summary>
+    private readonly SemaphoreSlim _envoi = new(1, 1);
 
     /// <summary>Changement reçu : (eventType INSERT/UPDATE/DELETE, enregistrement).</summary>
     public event Action<string, JsonElement>? Changement;
@@ -40,13 +44,14 @@ public sealed class RealtimeClient : IAsyncDisposable
         // never run against the same _socket.
         await ArreterAsync();
         _annulation = new CancellationTokenSource();
+        _jetonAcces = accessToken;
         var jeton = _annulation.Token;
         // Fire-and-forget: the caller returns as soon as the loop is started; connection success
         // or failure is reported only through the Connexion event.
-        _ = Task.Run(() => BoucleAsync(accessToken, jeton), jeton);
+        _ = Task.Run(() => BoucleAsync(jeton), jeton);
     }
 
-    private async Task BoucleAsync(string accessToken, CancellationToken jeton)
+    private async Task BoucleAsync(CancellationToken jeton)
     {
         // Reconnection delay doubles after each failure, capped at 30 s: 2, 4, 8, 16, 30, 30… and
         // drops back to 2 s after a successful join.
@@ -55,13 +60,14 @@ public sealed class RealtimeClient : IAsyncDisposable
         {
             try
             {
-                var socket = new ClientWebSocket();
+                // Disposed when this attempt ends, failed or dropped, before the next one.
+                using var socket = new ClientWebSocket();
                 var url = new Uri($"{Hote}/realtime/v1/websocket?apikey={_anonKey}&vsn=1.0.0");
                 await socket.ConnectAsync(url, jeton);
                 // Published only after ConnectAsync succeeds, so EnvoyerAsync and EstConnecte
                 // never see a half-open socket.
                 _socket = socket;
-                await RejoindreAsync(accessToken, jeton);
+                await RejoindreAsync(_jetonAcces, jeton);
                 Connexion?.Invoke(true);
                 attente = TimeSpan.FromSeconds(2);
 
@@ -108,8 +114,8 @@ public sealed class RealtimeClient : IAsyncDisposable
     /// <summary>Met à jour le jeton utilisé pour l'abonnement (refresh).</summary>
     public async Task MettreAJourJetonAsync(string accessToken)
     {
-        // With no open socket the new token is dropped; the next DemarrerAsync join carries
-        // whatever token it is given.
+        // Kept for the next join; with no open socket there is nothing to send now.
+        _jetonAcces = accessToken;
         if (!EstConnecte) return;
         var message = new { topic = _topic, @event = "access_token", payload = new { access_token = accessToken }, @ref = ProchainRef() };
         try { await EnvoyerAsync(message, CancellationToken.None); } catch { }
@@ -134,22 +140,22 @@ public sealed class RealtimeClient : IAsyncDisposable
     {
         var socket = _socket;
         if (socket is null) return;
-        // A frame larger than 16 KB arrives in several reads; chunks are gathered in texte until
-        // EndOfMessage.
+        // A frame larger than 16 KB arrives in several reads; its bytes are gathered in texte until
+        // EndOfMessage, then decoded at once.
         var tampon = new byte[16 * 1024];
-        var texte = new StringBuilder();
+        var texte = new MemoryStream();
 
         while (!jeton.IsCancellationRequested && socket.State == WebSocketState.Open)
         {
             var resultat = await socket.ReceiveAsync(new ArraySegment<byte>(tampon), jeton);
             if (resultat.MessageType == WebSocketMessageType.Close) break;
-            // Decoding each chunk separately can split a multi-byte UTF-8 character that straddles
-            // two reads.
-            texte.Append(Encoding.UTF8.GetString(tampon, 0, resultat.Count));
+            // Decoding each chunk separately would split a multi-byte UTF-8 character that
+            // straddles two reads.
+            texte.Write(tampon, 0, resultat.Count);
             if (resultat.EndOfMessage)
             {
-                var message = texte.ToString();
-                texte.Clear();
+                var message = Encoding.UTF8.GetString(texte.GetBuffer(), 0, (int)texte.Length);
+                texte.SetLength(0);
                 Traiter(message);
             }
         }
@@ -189,13 +195,15 @@ public sealed class RealtimeClient : IAsyncDisposable
         var socket = _socket;
         if (socket is null || socket.State != WebSocketState.Open) return;
         var octets = JsonSerializer.SerializeToUtf8Bytes(message);
-        await socket.SendAsync(new ArraySegment<byte>(octets), WebSocketMessageType.Text, true, jeton);
+        await _envoi.WaitAsync(jeton);
+        try { await socket.SendAsync(new ArraySegment<byte>(octets), WebSocketMessageType.Text, true, jeton); }
+        finally { _envoi.Release(); }
     }
 
     /// <summary>
-    /// Not interlocked: heartbeat, join and token refresh can increment it from different threads.
+    /// Interlocked: heartbeat, join and token refresh can increment it from different threads.
     /// </summary>
-    private string ProchainRef() => (++_ref).ToString();
+    private string ProchainRef() => Interlocked.Increment(ref _ref).ToString();
 
     public async Task ArreterAsync()
     {

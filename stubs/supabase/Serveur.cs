@@ -70,6 +70,13 @@ public sealed class Serveur
                 ligne[champ] = valeur?.DeepClone();
     }
 
+    /// <summary>In-process only: drops every realtime connection, as a network cut would.</summary>
+    public void CouperTempsReel()
+    {
+        lock (_verrou)
+            foreach (var abonne in _abonnes) abonne.Socket.Abort();
+    }
+
     private void Charger(string json)
     {
         var racine = JsonNode.Parse(json)!.AsObject();

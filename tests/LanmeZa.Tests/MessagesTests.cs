@@ -46,4 +46,41 @@ public class MessagesTests
         await _store.ArreterTempsReelAsync();
         _store.ConversationOuverte = null;
     }
+
+    [Fact]
+    public async Task Apres_une_coupure_le_temps_reel_rejoint_avec_le_jeton_renouvele()
+    {
+        Banc.Serveur.DureeJeton = TimeSpan.FromSeconds(1);
+        try
+        {
+            await AuthManager.Shared.DeconnecterAsync();
+            await Banc.ConnecterGerantAsync();
+            var connexions = 0;
+            _store.EtatTempsReel += etat => { if (etat) connexions++; };
+            await _store.DemarrerTempsReelAsync();
+            Assert.True(await Banc.AttendreAsync(() => connexions == 1));
+
+            // The first token expires; the next visit of the page renews it and hands it on.
+            await Task.Delay(1500);
+            Banc.Serveur.DureeJeton = TimeSpan.FromHours(1);
+            await _store.ChargerConversationsAsync();
+            await _store.DemarrerTempsReelAsync();
+
+            // The connection drops and comes back on its own (after 2 s).
+            Banc.Serveur.CouperTempsReel();
+            Assert.True(await Banc.AttendreAsync(() => connexions == 2));
+            await Task.Delay(300);
+            _store.ConversationOuverte = Banc.ComptableId;
+            await _store.ChargerMessagesAsync(Banc.ComptableId);
+            await Banc.InsererEnTantQueAsync(Banc.ComptableEmail, Banc.ComptableMotDePasse, "messages",
+                new { cabinet_id = Banc.CabinetId, expediteur_id = Banc.ComptableId, destinataire_id = Banc.GerantId, contenu = "Après la coupure" });
+            Assert.True(await Banc.AttendreAsync(() => _store.Messages.Any(m => m.Contenu == "Après la coupure")));
+        }
+        finally
+        {
+            Banc.Serveur.DureeJeton = TimeSpan.FromHours(1);
+            await _store.ArreterTempsReelAsync();
+            _store.ConversationOuverte = null;
+        }
+    }
 }
