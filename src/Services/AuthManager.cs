@@ -181,13 +181,13 @@ public sealed partial class AuthManager : ObservableObject
         }
         catch (SupabaseAuthException ex)
         {
-            // Messages are matched on lowercased keywords; "invalid" is tested first, so a message
-            // holding both "invalid" and "password" shows the email text.
+            // Messages are matched on lowercased keywords; "password" and "credentials" are tested
+            // first, so the usual "Invalid login credentials" shows the password text.
             var lower = ex.Message.ToLowerInvariant();
-            if (lower.Contains("invalid") || lower.Contains("email"))
-                ErrorMessage = "Adresse email invalide ou non autorisée";
-            else if (lower.Contains("password") || lower.Contains("credentials"))
+            if (lower.Contains("password") || lower.Contains("credentials"))
                 ErrorMessage = "Mot de passe incorrect";
+            else if (lower.Contains("invalid") || lower.Contains("email"))
+                ErrorMessage = "Adresse email invalide ou non autorisée";
             else
                 ErrorMessage = ex.Message;
         }

@@ -14,7 +14,7 @@ public class AuthTests
         await _auth.ConnecterAsync(Banc.GerantEmail, "mauvais");
 
         // The server says "Invalid login credentials": the program shows its own text for it.
-        Assert.Equal("Adresse email invalide ou non autorisée", _auth.ErrorMessage);
+        Assert.Equal("Mot de passe incorrect", _auth.ErrorMessage);
         Assert.False(_auth.EstConnecte);
     }
 
