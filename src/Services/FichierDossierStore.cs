@@ -52,22 +52,30 @@ public sealed partial class FichierDossierStore : ObservableObject
             var chemin = $"{cabinetId}/{dossierId}/{Guid.NewGuid()}_{nom}";
 
             // The file is uploaded to storage before its metadata row is written. If the insert
-            // then throws, the object stays in the bucket with no row pointing to it.
+            // then throws, the object is removed again, so none stays with no row pointing to it.
             if (!await _client.UploadFileAsync(Bucket, chemin, octets, mime))
             {
                 ErrorMessage = "Échec de l'envoi du fichier";
                 return false;
             }
 
-            await _client.InsertAsync<FichierDossier>("fichiers_dossier", new
+            try
             {
-                dossier_id = dossierId,
-                cabinet_id = cabinetId,
-                nom,
-                storage_path = chemin,
-                taille_octets = (long)octets.Length,
-                type_mime = mime
-            });
+                await _client.InsertAsync<FichierDossier>("fichiers_dossier", new
+                {
+                    dossier_id = dossierId,
+                    cabinet_id = cabinetId,
+                    nom,
+                    storage_path = chemin,
+                    taille_octets = (long)octets.Length,
+                    type_mime = mime
+                });
+            }
+            catch
+            {
+                await _client.DeleteFileAsync(Bucket, chemin);
+                throw;
+            }
 
             // The list is reloaded rather than patched, so the new row appears with its
             // server-generated fields.
@@ -82,10 +90,11 @@ public sealed partial class FichierDossierStore : ObservableObject
     {
         try
         {
-            // The stored object is removed first, then the row. The in-memory list and the cache
-            // are updated only if both calls succeed.
-            await _client.DeleteFileAsync(Bucket, fichier.StoragePath);
+            // The row is removed first, then the stored object, so a failed row delete leaves the
+            // file whole and openable. The in-memory list and the cache are updated only if both
+            // calls succeed.
             await _client.DeleteAsync("fichiers_dossier", "id", fichier.Id);
+            await _client.DeleteFileAsync(Bucket, fichier.StoragePath);
             Fichiers.Remove(fichier);
             _cacheLocal.Remove(fichier.Id);
             return true;

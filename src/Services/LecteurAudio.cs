@@ -121,8 +121,24 @@ public sealed class LecteurAudio
 
     /// Minutage `12:03`.
     public static string Minutage(TimeSpan t) => $"{(int)t.TotalMinutes}:{t.Seconds:D2}";
-    private void SurFinLecture(MediaPlayer lecteur, object args) { Arreter(); Notifier(); }
-    private void SurEchecLecture(MediaPlayer lecteur, MediaPlayerFailedEventArgs e) { Erreur = $"Lecture impossible ({e.Error})."; Arreter(); Notifier(); }
+    private void SurFinLecture(MediaPlayer lecteur, object args) => ArreterSurFile(lecteur, null);
+    private void SurEchecLecture(MediaPlayer lecteur, MediaPlayerFailedEventArgs e) => ArreterSurFile(lecteur, $"Lecture impossible ({e.Error}).");
+
+    /// <summary>
+    /// The end and the failure come on a media thread: the shared player is stopped on the UI
+    /// queue, where Basculer creates it, and only while it is still the player that raised them.
+    /// </summary>
+    private void ArreterSurFile(MediaPlayer lecteur, string? erreur)
+    {
+        void Fin()
+        {
+            if (lecteur != _lecteur) return;
+            if (erreur != null) Erreur = erreur;
+            Arreter();
+            Notifier();
+        }
+        if (_file is null) Fin(); else _file.TryEnqueue(Fin);
+    }
     private void SurPositionChangee(MediaPlaybackSession session, object args) => Notifier();
     private void SurEtatLectureChange(MediaPlaybackSession session, object args) => Notifier();
 }
