@@ -344,6 +344,16 @@ BuildThemePicker();
         // The button stays disabled while the request is pending so repeated clicks cannot send
         // concurrent updates.
         ChangerMDPButton.IsEnabled = false;
+        // The current password is checked first, by signing in to the same account with it: a
+        // wrong one is refused and leaves the session as it was.
+        try { await SupabaseClient.Shared.SignInAsync(AuthManager.Shared.Email, AncienMDPBox.Password); }
+        catch (Exception ex)
+        {
+            ChangerMDPButton.IsEnabled = true;
+            AfficherMessageSecurite(ex is SupabaseAuthException ? "Le mot de passe actuel est incorrect."
+                : "Échec de la mise à jour du mot de passe.", erreur: true);
+            return;
+        }
         var succes = await SupabaseClient.Shared.UpdatePasswordAsync(NouveauMDPBox.Password);
         ChangerMDPButton.IsEnabled = true;
         if (succes)
