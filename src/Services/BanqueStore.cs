@@ -295,6 +295,7 @@ namespace LanmeZa.Services
                 return false;
             }
 
+            var avant = trans.Pointee;
             trans.Pointee = pointee;
 
             // Met aussi à jour la vue courante
@@ -302,7 +303,13 @@ namespace LanmeZa.Services
             if (affichee != null)
                 affichee.Pointee = pointee;
 
-            return await EnregistrerTransactionsAsync();
+            if (await EnregistrerTransactionsAsync())
+                return true;
+            // Not written: memory goes back to what the file holds, so the page shows that.
+            trans.Pointee = avant;
+            if (affichee != null)
+                affichee.Pointee = avant;
+            return false;
         }
     }
 }

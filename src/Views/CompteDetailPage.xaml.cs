@@ -142,6 +142,9 @@ public sealed partial class CompteDetailPage : Page
     {
         if (sender is not CheckBox chk) return;
         if (chk.Tag is not string txId) return;
+        // Nothing to write when the store already holds this state, as when the box is put back
+        // below.
+        if (_store.Transactions.FirstOrDefault(t => t.Id == txId)?.Pointee == (chk.IsChecked == true)) return;
 
         var success = await _store.TogglePointeeAsync(txId, chk.IsChecked == true);
         if (success)
@@ -150,5 +153,7 @@ public sealed partial class CompteDetailPage : Page
             // can then drop out of the list.
             Refresh();
         }
+        // Not saved: the box goes back to the state the store kept, with the reconciled balance.
+        else chk.IsChecked = !chk.IsChecked;
     }
 }
