@@ -33,9 +33,9 @@ public sealed partial class CompteFormPage : Page
         if (ClientBox.SelectedItem is not Models.ClientSupabase client) return;
         if (string.IsNullOrWhiteSpace(BanqueBox.Text) || string.IsNullOrWhiteSpace(NumeroBox.Text)) return;
 
-        // A comma becomes a dot so "12,5" reads as 12.5 under the invariant culture; empty or
-        // unparsable text saves 0.
-        double solde = double.TryParse(SoldeBox.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var val)
+        // A comma becomes a dot so "12,5" reads as 12.5 under the invariant culture, and spaces
+        // between thousands go ("1 200,50"); empty or unparsable text saves 0.
+        double solde = double.TryParse(SoldeBox.Text.Replace(",", ".").Replace(" ", ""), NumberStyles.Any, CultureInfo.InvariantCulture, out var val)
             ? val : 0;
 
         var ok = await _store.AjouterCompteAsync(

@@ -88,14 +88,14 @@ public sealed partial class DeclarationTvaFormPage : Page
     private void OnMontantChanged(object sender, TextChangedEventArgs e) => UpdateTvaAPayer();
 
     /// <summary>
-    /// Accepts comma or dot decimals; text that does not parse counts as 0, so "1 200,50" minus
-    /// "200,5" shows 1000.00 and a negative result means a credit.
+    /// Accepts comma or dot decimals and spaces between thousands; text that does not parse
+    /// counts as 0, so "1 200,50" minus "200,5" shows 1000.00 and a negative result means a credit.
     /// </summary>
     private void UpdateTvaAPayer()
     {
-        var collectee = double.TryParse(TvaCollecteeBox.Text.Replace(",", "."),
+        var collectee = double.TryParse(TvaCollecteeBox.Text.Replace(",", ".").Replace(" ", ""),
             NumberStyles.Any, CultureInfo.InvariantCulture, out var c) ? c : 0;
-        var deductible = double.TryParse(TvaDeductibleBox.Text.Replace(",", "."),
+        var deductible = double.TryParse(TvaDeductibleBox.Text.Replace(",", ".").Replace(" ", ""),
             NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0;
         TvaAPayerText.Text = $"TVA à payer : {(collectee - deductible).ToString("F2", CultureInfo.InvariantCulture)} €";
     }
@@ -116,11 +116,14 @@ public sealed partial class DeclarationTvaFormPage : Page
         var echeance = DateEcheancePicker.Date?.DateTime ?? DateTime.Now;
 
         // Same parsing as the live total, so the saved amounts match what was displayed.
-        var tvaCollectee = double.TryParse(TvaCollecteeBox.Text.Replace(",", "."),
+        var tvaCollectee = double.TryParse(TvaCollecteeBox.Text.Replace(",", ".").Replace(" ", ""),
             NumberStyles.Any, CultureInfo.InvariantCulture, out var tc) ? tc : 0;
-        var tvaDeductible = double.TryParse(TvaDeductibleBox.Text.Replace(",", "."),
+        var tvaDeductible = double.TryParse(TvaDeductibleBox.Text.Replace(",", ".").Replace(" ", ""),
             NumberStyles.Any, CultureInfo.InvariantCulture, out var td) ? td : 0;
 
+        // Disabled while the store call runs, so a second click cannot save the declaration twice.
+        var bouton = (Button)sender;
+        bouton.IsEnabled = false;
         bool ok;
         if (_existing is not null)
             ok = await _store.ModifierAsync(_existing.Id, periode, type,
@@ -133,6 +136,7 @@ public sealed partial class DeclarationTvaFormPage : Page
 
         // The form stays open when the store reports failure, keeping the user's input.
         if (ok) Frame.GoBack();
+        else bouton.IsEnabled = true;
     }
 
     private async void OnSupprimerClick(object sender, RoutedEventArgs e)

@@ -65,8 +65,8 @@ public sealed partial class EcheanceFormPage : Page
         var statut = (StatutBox.SelectedItem as string) ?? "À déposer";
         var date = DateEcheancePicker.Date?.DateTime ?? DateTime.Now;
         // Text that does not parse saves as no amount; invariant culture matches the display
-        // above, e.g. 1234.5.
-        double? montant = double.TryParse(MontantBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var m) ? m : (double?)null;
+        // above, e.g. 1234.5. Float takes no thousands separator, so "1234,5" is not read as 12345.
+        double? montant = double.TryParse(MontantBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var m) ? m : (double?)null;
 
         bool ok;
         if (_existing is not null)

@@ -97,12 +97,12 @@ public sealed partial class FactureDetailPage : Page
             Grid.SetColumn(descBox, 0);
 
             var qteBox = new TextBox { Text = ligne.Quantite.ToString(System.Globalization.CultureInfo.InvariantCulture), TextAlignment = TextAlignment.Left };
-            // Input is parsed with the invariant culture, so a comma decimal such as "2,5" does
-            // not parse and the line keeps its last valid value while the displayed text stays as
-            // typed.
+            // Input is parsed with the invariant culture and no thousands separator (here and for
+            // the price and rate), so a comma decimal such as "2,5" does not parse and the line
+            // keeps its last valid value while the displayed text stays as typed.
             qteBox.TextChanged += (_, _) =>
             {
-                if (double.TryParse(qteBox.Text, System.Globalization.NumberStyles.Any,
+                if (double.TryParse(qteBox.Text, System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out var q))
                     ligne.Quantite = q;
                 totalText.Text = Euro(ligne.TotalHT);
@@ -113,7 +113,7 @@ public sealed partial class FactureDetailPage : Page
             var prixBox = new TextBox { Text = ligne.PrixUnitaire.ToString(System.Globalization.CultureInfo.InvariantCulture), TextAlignment = TextAlignment.Right };
             prixBox.TextChanged += (_, _) =>
             {
-                if (double.TryParse(prixBox.Text, System.Globalization.NumberStyles.Any,
+                if (double.TryParse(prixBox.Text, System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out var p))
                     ligne.PrixUnitaire = p;
                 totalText.Text = Euro(ligne.TotalHT);
@@ -126,7 +126,7 @@ public sealed partial class FactureDetailPage : Page
             // amount before tax; only the page totals are refreshed.
             tvaBox.TextChanged += (_, _) =>
             {
-                if (double.TryParse(tvaBox.Text, System.Globalization.NumberStyles.Any,
+                if (double.TryParse(tvaBox.Text, System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out var t))
                     ligne.Tva = t;
                 UpdateTotaux();
