@@ -160,8 +160,9 @@ public sealed partial class LoginPage : Page
             if (!memoriser)
                 BiometrieService.Oublier();
             // The stored state is read again, so after Oublier the page falls back to the password
-            // form.
-            _compteMemorise = BiometrieService.ACompteMemorise();
+            // form; a refused password entry stays on that form, since the stored account no longer
+            // matches what was typed.
+            _compteMemorise = _compteMemorise && BiometrieService.ACompteMemorise();
         }
 
         AfficherEtatAbonnement();
