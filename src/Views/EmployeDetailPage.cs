@@ -250,7 +250,7 @@ public sealed partial class EmployeDetailPage : Page
             Text = valeur,
             FontSize = secondaire ? 11 : 13,
             FontWeight = secondaire ? Microsoft.UI.Text.FontWeights.Normal : Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = secondaire ? TortadorUI.Brush(ThemePalette.TextSecondary(this)) : null,
+            Foreground = secondaire ? TortadorUI.Brush(ThemePalette.TextSecondary(this)) : TortadorUI.Brush(ThemePalette.TextPrimary(this)),
             HorizontalAlignment = alignement,
         });
         return pile;
@@ -597,7 +597,7 @@ public sealed partial class EmployeDetailPage : Page
                     FontSize = 10,
                     FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    Foreground = actif ? TortadorUI.Brush(Microsoft.UI.Colors.White) : null,
+                    Foreground = actif ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(ThemePalette.TextPrimary(this)),
                 });
                 bloc.Children.Add(new TextBlock
                 {
@@ -605,7 +605,7 @@ public sealed partial class EmployeDetailPage : Page
                     FontSize = 14,
                     FontWeight = Microsoft.UI.Text.FontWeights.Bold,
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    Foreground = actif ? TortadorUI.Brush(Microsoft.UI.Colors.White) : null,
+                    Foreground = actif ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(ThemePalette.TextPrimary(this)),
                 });
                 var chip = new Border
                 {

@@ -286,7 +286,7 @@ public sealed partial class MessagesPage : Page
             {
                 Text = message.Contenu,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = deMoi ? TortadorUI.Brush(Microsoft.UI.Colors.White) : null,
+                Foreground = deMoi ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(ThemePalette.TextPrimary(this)),
             },
         });
         colonne.Children.Add(new TextBlock

@@ -87,7 +87,7 @@ public sealed partial class OrganisationPage : Page
                 {
                     Text = items[i], FontSize = 13,
                     FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal,
-                    Foreground = selected ? TortadorUI.Brush(Microsoft.UI.Colors.White) : null
+                    Foreground = selected ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(ThemePalette.TextPrimary(this))
                 }
             };
             // Rebuilding the segment after a tap recreates both borders so the selected colours

@@ -272,7 +272,7 @@ public sealed partial class ParametresPage : Page
             var background = selectionne ? TortadorUI.Brush(couleur) : TortadorUI.Brush(ThemePalette.CardBackground(this));
 
             var pill = new Border { Padding = new Thickness(16, 8, 16, 8), CornerRadius = new CornerRadius(8), Background = background, BorderBrush = TortadorUI.Brush(ThemePalette.CardBorder(this)), BorderThickness = new Thickness(1), Tag = theme,
-                Child = new TextBlock { Text = theme, FontSize = 13, FontWeight = selectionne ? FontWeights.SemiBold : FontWeights.Normal, Foreground = selectionne ? TortadorUI.Brush(Microsoft.UI.Colors.White) : null }
+                Child = new TextBlock { Text = theme, FontSize = 13, FontWeight = selectionne ? FontWeights.SemiBold : FontWeights.Normal, Foreground = selectionne ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(ThemePalette.TextPrimary(this)) }
             };
             pill.Tapped += (_, _) => OnThemeSelected(theme);
             ThemePanel.Children.Add(pill);

@@ -181,7 +181,7 @@ public sealed partial class TacheFormPage : Page
                     Children =
                     {
                         new FontIcon { Glyph = glyph, FontSize = 13, Foreground = isOn ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(col) },
-                        new TextBlock { Text = statut, FontSize = 12, FontWeight = isOn ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal, Foreground = isOn ? TortadorUI.Brush(Microsoft.UI.Colors.White) : null },
+                        new TextBlock { Text = statut, FontSize = 12, FontWeight = isOn ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal, Foreground = isOn ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(ThemePalette.TextPrimary(this)) },
                     },
                 },
             };

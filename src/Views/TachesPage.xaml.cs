@@ -108,7 +108,7 @@ public sealed partial class TachesPage : Page
                     Text = filtre,
                     FontSize = 11,
                     FontWeight = selected ? FontWeights.SemiBold : FontWeights.Medium,
-                    Foreground = selected ? TortadorUI.Brush(Colors.White) : null
+                    Foreground = selected ? TortadorUI.Brush(Colors.White) : TortadorUI.Brush(ThemePalette.TextPrimary(this))
                 }
             };
 
@@ -291,7 +291,7 @@ public sealed partial class TachesPage : Page
                 Text = date.Day.ToString(CultureInfo.InvariantCulture),
                 FontSize = 12,
                 Height = 22,
-                Foreground = estWeekend ? TortadorUI.Brush(ThemePalette.TextSecondary(this)) : null
+                Foreground = estWeekend ? TortadorUI.Brush(ThemePalette.TextSecondary(this)) : TortadorUI.Brush(ThemePalette.TextPrimary(this))
             });
         }
 
@@ -439,7 +439,7 @@ public sealed partial class TachesPage : Page
             FontSize = 13,
             FontWeight = FontWeights.Medium,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            Foreground = terminee ? TortadorUI.Brush(ThemePalette.TextSecondary(this)) : null
+            Foreground = terminee ? TortadorUI.Brush(ThemePalette.TextSecondary(this)) : TortadorUI.Brush(ThemePalette.TextPrimary(this))
         };
         if (terminee && Application.Current.Resources["TexteBarreStyle"] is Style style)
             titre.Style = style;
