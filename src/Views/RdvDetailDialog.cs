@@ -26,6 +26,8 @@ public static class RdvDetailDialog
         var store = RdvStore.Shared;
         var mode = Mode.Detail;
         bool modifie = false;
+        // A deletion hides this dialog before its confirmation: ShowAsync waits for it below.
+        Task suppression = Task.CompletedTask;
 
         var contenu = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch };
         var dialog = new ContentDialog
@@ -58,7 +60,7 @@ public static class RdvDetailDialog
                 case Mode.Detail:
                     // The mode crosses into VueDetail as an int and is cast back here, so the enum
                     // values must stay in step with the casts in VueDetail.
-                    contenu.Content = VueDetail(contexte, rdv, store, dialog, () => modifie = true, nm => { mode = (Mode)nm; Refresh(); });
+                    contenu.Content = VueDetail(contexte, rdv, store, dialog, () => modifie = true, nm => { mode = (Mode)nm; Refresh(); }, t => suppression = t);
                     // An empty button text hides that button, leaving only Fermer in detail mode.
                     dialog.PrimaryButtonText = "";
                     dialog.SecondaryButtonText = "";
@@ -112,8 +114,9 @@ public static class RdvDetailDialog
 
         Refresh();
         await dialog.ShowAsync();
-        // Read after the dialog has closed, so any change flagged while it was open, including a
-        // deletion, is reported.
+        await suppression;
+        // Read after the dialog has closed and a deletion has run, so any change flagged while it
+        // was open, including the deletion, is reported.
         return modifie;
     }
 
@@ -126,7 +129,7 @@ public static class RdvDetailDialog
     }
 
     private static StackPanel VueDetail(FrameworkElement contexte, RendezVous rdv, RdvStore store,
-        ContentDialog dialog, Action marquerModifie, Action<int> changerMode)
+        ContentDialog dialog, Action marquerModifie, Action<int> changerMode, Action<Task> suppressionEnCours)
     {
         var col = new StackPanel { Spacing = 10 };
         col.Children.Add(LigneRdv(contexte, "\uE77B", "Client", rdv.NomAffiche));
@@ -150,6 +153,9 @@ public static class RdvDetailDialog
         var btnAnnuler = new Button { Content = "Supprimer", HorizontalAlignment = HorizontalAlignment.Stretch, Foreground = TortadorUI.Brush("#FF3B30") };
         btnAnnuler.Click += async (_, _) =>
         {
+            // Handed to ShowAsync before Hide lets it return, so that it waits for the deletion.
+            var fin = new TaskCompletionSource();
+            suppressionEnCours(fin.Task);
             var confirm = new ContentDialog
             {
                 XamlRoot = contexte.XamlRoot,
@@ -168,6 +174,7 @@ public static class RdvDetailDialog
                 // Only a confirmed deletion flips the flag; cancelling leaves it unchanged.
                 marquerModifie();
             }
+            fin.SetResult();
         };
         Grid.SetColumn(btnAnnuler, 2);
 

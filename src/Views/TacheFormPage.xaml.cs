@@ -212,7 +212,8 @@ public sealed partial class TacheFormPage : Page
         // and minutes, e.g. day 3 May plus 14:30 gives 3 May 14:30.
         var deadline = date.Date.Add(HeurePicker.Time);
 
-        string? clientId = null;
+        // Until the clients have loaded the box selects nothing (-1), and the event keeps its client.
+        string? clientId = ClientBox.SelectedIndex < 0 ? _existing?.ClientId : null;
         // Index 0 is the "Aucun" entry, so combo item i maps to _clients[i - 1]; the upper bound
         // guards against the list changing after the box was filled.
         if (ClientBox.SelectedIndex > 0 && ClientBox.SelectedIndex - 1 < _clients.Count)
