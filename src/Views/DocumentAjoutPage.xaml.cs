@@ -58,6 +58,11 @@ public sealed partial class DocumentAjoutPage : Page
             var ok = await _store.AjouterAsync(NomBox.Text, categorie, NoteBox.Text, bytes, mime);
             if (ok) Frame.GoBack();
         }
+        catch (Exception ex)
+        {
+            // A file locked by another program or unreadable: said, and the page stays open.
+            await new ContentDialog { XamlRoot = XamlRoot, Title = "Lecture du fichier impossible", Content = ex.Message, CloseButtonText = "OK" }.ShowAsync();
+        }
         finally
         {
             LoadingRing.IsActive = false;

@@ -61,6 +61,11 @@ public sealed partial class DocumentDetailPage : Page
             if (file is not null)
                 await File.WriteAllBytesAsync(file.Path, data);
         }
+        catch (Exception ex)
+        {
+            // A read-only or locked file: said, rather than left to end the program.
+            await new ContentDialog { XamlRoot = XamlRoot, Title = "Enregistrement impossible", Content = ex.Message, CloseButtonText = "OK" }.ShowAsync();
+        }
         finally
         {
             // Stops the ring on every path, including empty data, a cancelled picker or a thrown
