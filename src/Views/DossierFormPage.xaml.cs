@@ -166,8 +166,13 @@ public sealed partial class DossierFormPage : Page
         };
         if (await dialog.ShowAsync() == ContentDialogResult.Primary)
         {
-            // A failed delete keeps the page open without showing any error.
+            // A failed delete keeps the page open and shows the store's error.
             var ok = await _store.SupprimerAsync(_existing.Id);
+            if (!ok)
+            {
+                ErrorText.Text = _store.ErrorMessage ?? "Erreur lors de la suppression";
+                ErrorText.Visibility = Visibility.Visible;
+            }
             if (ok)
                 Frame.GoBack();
             // As ClientDetailPage does: landing on the deleted dossier's own page, leave it too.

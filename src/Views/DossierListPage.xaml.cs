@@ -84,7 +84,7 @@ public sealed partial class DossierListPage : Page
         TitreText.Text = $"Dossiers ({_store.Dossiers.Count})";
 
         var filtered = _store.Dossiers
-            .Where(d => _filtreStatut == null || d.Statut == _filtreStatut)
+            .Where(d => _filtreStatut == null || (string.IsNullOrEmpty(d.Statut) ? "En cours" : d.Statut) == _filtreStatut)
             .ToList();
 
         DossiersPanel.Children.Clear();
@@ -100,8 +100,8 @@ public sealed partial class DossierListPage : Page
     private Border LigneDossier(DossierSupabase dossier)
     {
         var clientColor = TortadorUI.Hex(CouleurClientHex(dossier.Client?.Statut));
-        // An empty or null status is shown and coloured as "En cours", but such a file only
-        // appears under "Tous", because the filter in AfficherDossiers compares the raw Statut.
+        // An empty or null status is shown and coloured as "En cours", and the filter in
+        // AfficherDossiers lists it under "En cours" too.
         var statut = string.IsNullOrEmpty(dossier.Statut) ? "En cours" : dossier.Statut;
 
         var grid = new Grid { ColumnSpacing = 12, Padding = new Microsoft.UI.Xaml.Thickness(16, 10, 16, 10) };

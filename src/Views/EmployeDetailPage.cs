@@ -455,6 +455,11 @@ public sealed partial class EmployeDetailPage : Page
         {
             return;
         }
+        if (finPicker.Date.Value.Date < debutPicker.Date.Value.Date)
+        {
+            AfficherMessage("La date de fin précède la date de début.", erreur: true);
+            return;
+        }
 
         // The stored value is the identifier in Item1, not the label shown in the list.
         var typeId = types[Math.Max(0, typeBox.SelectedIndex)].Item1;

@@ -198,8 +198,8 @@ public sealed partial class OrganisationPage : Page
 
     private void RemplirCabinet()
     {
-        // Must stay true until the last box is set and be reset afterwards, otherwise later user
-        // edits would be ignored.
+        // Must stay true until the boxes' TextChanged events, raised asynchronously, have run, and
+        // be reset afterwards, otherwise later user edits would be ignored.
         _chargementCabinet = true;
         var s = SettingsStore.Current;
         // An empty stored name falls back to the name from AuthManager, so the first edit of any
@@ -210,7 +210,8 @@ public sealed partial class OrganisationPage : Page
         CabinetAdresseBox.Text = s.CabinetAdresse;
         CabinetTelephoneBox.Text = s.CabinetTelephone;
         CabinetEmailBox.Text = s.CabinetEmail;
-        _chargementCabinet = false;
+        // Queued behind those events, at low priority, so they still find the flag set.
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => _chargementCabinet = false);
     }
 
     /// <summary>
