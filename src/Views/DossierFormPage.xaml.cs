@@ -168,13 +168,13 @@ public sealed partial class DossierFormPage : Page
         {
             // A failed delete keeps the page open and shows the store's error.
             var ok = await _store.SupprimerAsync(_existing.Id);
-            if (!ok)
+            if (ok)
+                Frame.GoBack();
+            else
             {
                 ErrorText.Text = _store.ErrorMessage ?? "Erreur lors de la suppression";
                 ErrorText.Visibility = Visibility.Visible;
             }
-            if (ok)
-                Frame.GoBack();
             // As ClientDetailPage does: landing on the deleted dossier's own page, leave it too.
             if (ok && Frame.CanGoBack && Frame.CurrentSourcePageType == typeof(DossierDetailPage))
                 Frame.GoBack();
