@@ -139,6 +139,7 @@ public sealed class LecteurAudio
         }
         if (_file is null) Fin(); else _file.TryEnqueue(Fin);
     }
+
     private void SurPositionChangee(MediaPlaybackSession session, object args) => Notifier();
     private void SurEtatLectureChange(MediaPlaybackSession session, object args) => Notifier();
 }
