@@ -59,14 +59,12 @@ public sealed partial class ClientListPage : Page
             () => { _filtreStatut = null; BuildFiltres(); Afficher(); }));
         foreach (var statut in Statuts)
         {
-            // Each lambda gets its own copy of the status to compare against.
-            var s = statut;
             FiltresPanel.Children.Add(TortadorUI.Chip(this, statut, _filtreStatut == statut,
                 CouleurStatutHex(statut), () =>
                 {
                     // Tapping the chip already selected clears the filter, so it acts as a toggle
                     // back to "Tous".
-                    _filtreStatut = _filtreStatut == s ? null : s;
+                    _filtreStatut = _filtreStatut == statut ? null : statut;
                     BuildFiltres();
                     Afficher();
                 }));

@@ -132,7 +132,6 @@ public sealed partial class DossierDetailPage : Page
 
         foreach (var piece in pieces)
         {
-            var p = piece;
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
             row.Children.Add(new TextBlock { Text = piece, FontSize = 11, VerticalAlignment = VerticalAlignment.Center });
 
@@ -143,8 +142,8 @@ public sealed partial class DossierDetailPage : Page
                 MinWidth = 0
             };
             ToolTipService.SetToolTip(removeBtn, "Pièce reçue");
-            // Each chip's button removes its own label through the captured value.
-            removeBtn.Click += async (_, _) => await RetirerPieceAsync(p);
+            // Each chip's button removes its own label.
+            removeBtn.Click += async (_, _) => await RetirerPieceAsync(piece);
             row.Children.Add(removeBtn);
 
             PiecesPanel.Children.Add(new Border

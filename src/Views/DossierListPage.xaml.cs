@@ -61,12 +61,9 @@ public sealed partial class DossierListPage : Page
             AfficherDossiers();
         }));
 
-        foreach (var s in Statuts)
+        foreach (var statut in Statuts)
         {
-            // Copies the loop variable so each chip's lambda keeps its own status for the
-            // comparison on toggle.
-            var statut = s;
-            FiltresPanel.Children.Add(TortadorUI.Chip(this, s, _filtreStatut == s, CouleurStatutHex(s), () =>
+            FiltresPanel.Children.Add(TortadorUI.Chip(this, statut, _filtreStatut == statut, CouleurStatutHex(statut), () =>
             {
                 // Tapping the chip that is already selected clears the filter back to "Tous", so
                 // each status chip toggles rather than only selecting.

@@ -84,13 +84,11 @@ public sealed partial class FacturationPage : Page
         FiltresPanel.Children.Add(TortadorUI.Chip(this, "Tous", _filtreType == null, "#1AA3A6", () => { _filtreType = null; BuildFiltres(); Afficher(); }));
         foreach (var type in Types)
         {
-            // Copies the loop variable so each chip's click handler keeps its own type.
-            var t = type;
             FiltresPanel.Children.Add(TortadorUI.Chip(this, type, _filtreType == type, CouleurTypeHex(type), () =>
             {
                 // Tapping the chip that is already selected clears the filter, so each type chip
                 // toggles and "Tous" is the only way to land on null explicitly.
-                _filtreType = _filtreType == t ? null : t;
+                _filtreType = _filtreType == type ? null : type;
                 // Chips are rebuilt rather than updated, since the selected state is passed to
                 // TortadorUI.Chip only when it is created.
                 BuildFiltres();

@@ -108,11 +108,9 @@ public sealed partial class OrganisationPage : Page
     private void BuildFiltres()
     {
         FiltresPanel.Children.Clear();
-        foreach (var r in Roles)
+        foreach (var role in Roles)
         {
-            // Copy captured by the chip callback; the chip list is rebuilt on each selection to
-            // refresh the selected state.
-            var role = r;
+            // The chip list is rebuilt on each selection to refresh the selected state.
             var label = role == "Tous" ? "Tous" : TortadorUI.RoleLabel(role);
             FiltresPanel.Children.Add(TortadorUI.Chip(this, label, _roleFiltre == role, "#4A8FD9", () =>
             {

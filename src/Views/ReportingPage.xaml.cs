@@ -74,11 +74,9 @@ public sealed partial class ReportingPage : Page
     private void BuildPeriodes()
     {
         PeriodePanel.Children.Clear();
-        foreach (var p in Periodes)
+        foreach (var periode in Periodes)
         {
-            // Copy the loop value so each chip's handler keeps its own period.
-            var periode = p; // closure
-            PeriodePanel.Children.Add(TortadorUI.Chip(this, p, _periode == p, "#1AA3A6", () =>
+            PeriodePanel.Children.Add(TortadorUI.Chip(this, periode, _periode == periode, "#1AA3A6", () =>
             {
                 _periode = periode;
                 // Only the chip row is rebuilt, which redraws which chip is selected.

@@ -108,7 +108,6 @@ public sealed partial class TacheFormPage : Page
         PrioritePanel.Children.Clear();
         foreach (var (titre, glyph, hex) in Priorites)
         {
-            var t = titre;
             var col = TortadorUI.Hex(hex);
             var isOn = _priorite == titre;
 
@@ -152,9 +151,8 @@ public sealed partial class TacheFormPage : Page
                 BorderThickness = new Thickness(isOn ? 1.5 : 1),
                 Child = col2,
             };
-            // The tapped title is copied into t before the handler so each pill keeps its own
-            // value; the whole panel is rebuilt so only one pill shows as selected.
-            pill.Tapped += (_, _) => { _priorite = t; BuildPriorites(); };
+            // The whole panel is rebuilt so only one pill shows as selected.
+            pill.Tapped += (_, _) => { _priorite = titre; BuildPriorites(); };
             PrioritePanel.Children.Add(pill);
         }
     }
@@ -164,7 +162,6 @@ public sealed partial class TacheFormPage : Page
         StatutPanel.Children.Clear();
         foreach (var (statut, glyph, hex) in Statuts)
         {
-            var s = statut;
             var col = TortadorUI.Hex(hex);
             var isOn = _statut == statut;
             var pill = new Border
@@ -187,7 +184,7 @@ public sealed partial class TacheFormPage : Page
             };
             // Same rebuild-on-tap pattern as the priorities: _statut drives which pill is drawn
             // filled.
-            pill.Tapped += (_, _) => { _statut = s; BuildStatuts(); };
+            pill.Tapped += (_, _) => { _statut = statut; BuildStatuts(); };
             StatutPanel.Children.Add(pill);
         }
     }
