@@ -11,9 +11,9 @@ namespace LanmeZa.Views;
 /// </summary>
 public sealed class BoolToAlignmentConverter : IValueConverter
 {
-    public object Convert(object value, Type t, object p, string l)
+    public object Convert(object value, Type targetType, object parameter, string language)
         => value is true ? HorizontalAlignment.Right : HorizontalAlignment.Left;
-    public object ConvertBack(object value, Type t, object p, string l)
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
         => throw new NotSupportedException();
 }
 
@@ -27,8 +27,8 @@ public sealed class BoolToBubbleBrushConverter : IValueConverter
     // Near Black : 33·34·38
     private static readonly SolidColorBrush Other = new(Windows.UI.Color.FromArgb(255, 33, 34, 38));
 
-    public object Convert(object value, Type t, object p, string l)
+    public object Convert(object value, Type targetType, object parameter, string language)
         => value is true ? Mine : Other;
-    public object ConvertBack(object value, Type t, object p, string l)
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
         => throw new NotSupportedException();
 }

@@ -202,15 +202,15 @@ public sealed partial class DashboardPage : Page
             pile.Children.Add(defilement);
         }
 
-        var bloc_global = new Border { Padding = new Thickness(16), CornerRadius = new CornerRadius(16) };
+        var carte = new Border { Padding = new Thickness(16), CornerRadius = new CornerRadius(16) };
         // Top alignment lets each card size to its own content instead of stretching to the height
         // of the tallest column.
-        bloc_global.VerticalAlignment = VerticalAlignment.Top;
-        bloc_global.Background = TortadorUI.Brush(ThemePalette.CardBackground(this));
-        bloc_global.BorderBrush = TortadorUI.Brush(ThemePalette.CardBorder(this));
-        bloc_global.BorderThickness = new Thickness(1);
-        bloc_global.Child = pile;
-        return bloc_global;
+        carte.VerticalAlignment = VerticalAlignment.Top;
+        carte.Background = TortadorUI.Brush(ThemePalette.CardBackground(this));
+        carte.BorderBrush = TortadorUI.Brush(ThemePalette.CardBorder(this));
+        carte.BorderThickness = new Thickness(1);
+        carte.Child = pile;
+        return carte;
     }
 
     private StackPanel LigneDossier(DossierDash dossier)

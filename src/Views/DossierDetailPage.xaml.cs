@@ -348,7 +348,7 @@ public sealed partial class DossierDetailPage : Page
 
         // The right and bottom margins provide the spacing between cards inside the wrap grid,
         // whose item width is 150.
-        var retour = new Border
+        var carte = new Border
         {
             Margin = new Microsoft.UI.Xaml.Thickness(0, 0, 14, 14),
             Padding = new Microsoft.UI.Xaml.Thickness(8, 10, 8, 10),
@@ -359,8 +359,8 @@ public sealed partial class DossierDetailPage : Page
             Child = panel,
             ContextFlyout = MenuFichier(fichier)
         };
-        retour.DoubleTapped += async (_, _) => await OuvrirAsync(fichier);
-        return retour;
+        carte.DoubleTapped += async (_, _) => await OuvrirAsync(fichier);
+        return carte;
     }
 
     private Border LigneFichier(FichierDossier fichier)

@@ -406,10 +406,10 @@ public sealed partial class EmployeDetailPage : Page
 
         // Any change of motif resets both dates to today plus that motif's default length, which
         // replaces dates already picked.
-        void routeResetDates(string idx)
+        void reinitialiserDates(string motif)
         {
             // Une durée par défaut raisonnable selon le type.
-            int jours = idx == "maladie" ? 3 : idx == "formation" ? 2 : 7;
+            int jours = motif == "maladie" ? 3 : motif == "formation" ? 2 : 7;
             debutPicker.Date = DateTimeOffset.Now;
             finPicker.Date = DateTimeOffset.Now.AddDays(jours);
             actualiserDuree();
@@ -419,8 +419,8 @@ public sealed partial class EmployeDetailPage : Page
         {
             // SelectedIndex is -1 when nothing is selected. Math.Max maps that to the first motif,
             // so the index is never negative.
-            var idx = types[Math.Max(0, typeBox.SelectedIndex)].Item1;
-            routeResetDates(idx);
+            var motif = types[Math.Max(0, typeBox.SelectedIndex)].Item1;
+            reinitialiserDates(motif);
         };
         debutPicker.DateChanged += (_, _) => actualiserDuree();
         finPicker.DateChanged += (_, _) => actualiserDuree();

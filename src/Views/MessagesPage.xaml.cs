@@ -111,7 +111,7 @@ public sealed partial class MessagesPage : Page
 
     private Border LigneConversation(Conversation conv)
     {
-        var orange = TortadorUI.Hex("#1AA3A6");
+        var teal = TortadorUI.Hex("#1AA3A6");
         // Selection is compared by Id rather than by reference, so a row stays highlighted after
         // the conversation list is reloaded with new instances.
         var selectionne = _selection?.Id == conv.Id;
@@ -129,13 +129,13 @@ public sealed partial class MessagesPage : Page
             CornerRadius = new CornerRadius(18),
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Bottom,
-            Background = TortadorUI.Brush(TortadorUI.WithAlpha(orange, 0.15)),
+            Background = TortadorUI.Brush(TortadorUI.WithAlpha(teal, 0.15)),
             Child = new TextBlock
             {
                 Text = string.IsNullOrEmpty(conv.Contact) ? "?" : conv.Contact.Substring(0, 1).ToUpperInvariant(),
                 FontSize = 14,
                 FontWeight = FontWeights.Bold,
-                Foreground = TortadorUI.Brush(orange),
+                Foreground = TortadorUI.Brush(teal),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             },
@@ -176,7 +176,7 @@ public sealed partial class MessagesPage : Page
                 FontSize = 10,
                 VerticalAlignment = VerticalAlignment.Center,
                 Foreground = nonLus
-                    ? TortadorUI.Brush(orange)
+                    ? TortadorUI.Brush(teal)
                     : TortadorUI.Brush(ThemePalette.TextSecondary(this)),
             };
             Grid.SetColumn(date, 1);
@@ -266,7 +266,7 @@ public sealed partial class MessagesPage : Page
 
     private StackPanel Bulle(ChatMessageRecord message)
     {
-        var orange = TortadorUI.Hex("#1AA3A6");
+        var teal = TortadorUI.Hex("#1AA3A6");
         var deMoi = message.EstDeMoi;
 
         var colonne = new StackPanel
@@ -280,7 +280,7 @@ public sealed partial class MessagesPage : Page
             Padding = new Thickness(12, 10, 12, 10),
             CornerRadius = new CornerRadius(14),
             Background = deMoi
-                ? TortadorUI.Brush(orange)
+                ? TortadorUI.Brush(teal)
                 : TortadorUI.Brush(TortadorUI.WithAlpha(ThemePalette.TextSecondary(this), 0.15)),
             Child = new TextBlock
             {
@@ -339,8 +339,8 @@ public sealed partial class MessagesPage : Page
 
         // Snapshot taken once so the combo entries and the index lookup after the dialog both use
         // this one list.
-        var pairs = _store.Conversations.ToList();
-        if (pairs.Count == 0)
+        var conversations = _store.Conversations.ToList();
+        if (conversations.Count == 0)
         {
             var vide = new ContentDialog
             {
@@ -359,8 +359,8 @@ public sealed partial class MessagesPage : Page
             PlaceholderText = "Sélectionner…",
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };
-        foreach (var p in pairs)
-            combo.Items.Add(p.Contact);
+        foreach (var conversation in conversations)
+            combo.Items.Add(conversation.Contact);
         var messageBox = new TextBox
         {
             Header = "Message",
@@ -385,10 +385,10 @@ public sealed partial class MessagesPage : Page
         // Closing with a send but no recipient or blank text drops the message silently.
         if (combo.SelectedIndex < 0 || string.IsNullOrWhiteSpace(messageBox.Text)) return;
 
-        // SelectedIndex maps back into pairs because the combo items were added from the same
-        // snapshot in the same order. Re-reading _store.Conversations here could point at a
+        // SelectedIndex maps back into conversations because the combo items were added from the
+        // same snapshot in the same order. Re-reading _store.Conversations here could point at a
         // different colleague if the list changed while the dialog was open.
-        var cible = pairs[combo.SelectedIndex];
+        var cible = conversations[combo.SelectedIndex];
         await _store.EnvoyerAsync(cible.Id, messageBox.Text.Trim());
         // The list is reloaded before opening the target so a conversation that did not exist
         // before the first message appears and can be selected.

@@ -130,9 +130,9 @@ public sealed partial class ParametresPage : Page
 			// First throws if no item has this Id. This holds because _boutons keys only ever come
 			// from TousLesItems.
 			var couleur = TortadorUI.Hex((TousLesItems.First(i => i.Id == itemId)).ColorHex);
-			var seleced = itemId == id;
+			var selectionne = itemId == id;
 
-            border.Background = TortadorUI.Brush(seleced ? ThemePalette.SelectedItemBackground(this) : Microsoft.UI.Colors.Transparent);
+            border.Background = TortadorUI.Brush(selectionne ? ThemePalette.SelectedItemBackground(this) : Microsoft.UI.Colors.Transparent);
 
             // Relies on the layout from BuildMenuItem: the pill's child is a StackPanel with the
             // icon Border at index 0 and the title at index 1. Reordering that layout makes these
@@ -141,14 +141,14 @@ public sealed partial class ParametresPage : Page
             {
                 if (pillRow.Children[0] is Border iconBg)
                 {
-                    iconBg.Background = TortadorUI.Brush(seleced ? couleur : TortadorUI.WithAlpha(couleur, 0.13));
+                    iconBg.Background = TortadorUI.Brush(selectionne ? couleur : TortadorUI.WithAlpha(couleur, 0.13));
                     if (iconBg.Child is FontIcon icon)
-                        icon.Foreground = TortadorUI.Brush(seleced ? Microsoft.UI.Colors.White : couleur);
+                        icon.Foreground = TortadorUI.Brush(selectionne ? Microsoft.UI.Colors.White : couleur);
                 }
                 if (pillRow.Children[1] is TextBlock titreText)
                 {
-                    titreText.FontWeight = seleced ? FontWeights.SemiBold : FontWeights.Normal;
-                    titreText.Foreground = TortadorUI.Brush(seleced ? ThemePalette.TextPrimary(this) : ThemePalette.TextSecondary(this));
+                    titreText.FontWeight = selectionne ? FontWeights.SemiBold : FontWeights.Normal;
+                    titreText.Foreground = TortadorUI.Brush(selectionne ? ThemePalette.TextPrimary(this) : ThemePalette.TextSecondary(this));
                 }
             }
 		}

@@ -150,8 +150,8 @@ public static class RdvDetailDialog
         btnReprog.Click += (_, _) => changerMode((int)Mode.Reprogrammer);
         Grid.SetColumn(btnReprog, 1);
 
-        var btnAnnuler = new Button { Content = "Supprimer", HorizontalAlignment = HorizontalAlignment.Stretch, Foreground = TortadorUI.Brush("#FF3B30") };
-        btnAnnuler.Click += async (_, _) =>
+        var btnSupprimer = new Button { Content = "Supprimer", HorizontalAlignment = HorizontalAlignment.Stretch, Foreground = TortadorUI.Brush("#FF3B30") };
+        btnSupprimer.Click += async (_, _) =>
         {
             // Handed to ShowAsync before Hide lets it return, so that it waits for the deletion.
             var fin = new TaskCompletionSource();
@@ -176,12 +176,12 @@ public static class RdvDetailDialog
             }
             fin.SetResult();
         };
-        Grid.SetColumn(btnAnnuler, 2);
+        Grid.SetColumn(btnSupprimer, 2);
 
 
         boutons.Children.Add(btnModifier);
         boutons.Children.Add(btnReprog);
-        boutons.Children.Add(btnAnnuler);
+        boutons.Children.Add(btnSupprimer);
         col.Children.Add(boutons);
         return col;
     }

@@ -108,24 +108,24 @@ public sealed partial class TacheFormPage : Page
         PrioritePanel.Children.Clear();
         foreach (var (titre, glyph, hex) in Priorites)
         {
-            var col = TortadorUI.Hex(hex);
+            var couleur = TortadorUI.Hex(hex);
             var isOn = _priorite == titre;
 
             var pastille = new Border
             {
                 Width = 36, Height = 36, CornerRadius = new CornerRadius(18),
                 HorizontalAlignment = HorizontalAlignment.Center,
-                Background = isOn ? TortadorUI.Brush(col) : TortadorUI.Brush(TortadorUI.WithAlpha(col, 0.12)),
+                Background = isOn ? TortadorUI.Brush(couleur) : TortadorUI.Brush(TortadorUI.WithAlpha(couleur, 0.12)),
                 Child = new FontIcon
                 {
                     Glyph = glyph, FontSize = 15,
-                    Foreground = isOn ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(col),
+                    Foreground = isOn ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(couleur),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center,
                 },
             };
 
-            var col2 = new StackPanel
+            var colonne = new StackPanel
             {
                 Spacing = 5,
                 HorizontalAlignment = HorizontalAlignment.Center,
@@ -137,7 +137,7 @@ public sealed partial class TacheFormPage : Page
                         Text = titre, FontSize = 11,
                         FontWeight = isOn ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal,
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        Foreground = isOn ? TortadorUI.Brush(col) : TortadorUI.Brush(ThemePalette.TextSecondary(this)),
+                        Foreground = isOn ? TortadorUI.Brush(couleur) : TortadorUI.Brush(ThemePalette.TextSecondary(this)),
                     },
                 },
             };
@@ -146,10 +146,10 @@ public sealed partial class TacheFormPage : Page
             {
                 Width = 92, Padding = new Thickness(0, 12, 0, 12),
                 CornerRadius = new CornerRadius(10),
-                Background = isOn ? TortadorUI.Brush(TortadorUI.WithAlpha(col, 0.08)) : TortadorUI.Brush(ThemePalette.CardBackground(this)),
-                BorderBrush = isOn ? TortadorUI.Brush(TortadorUI.WithAlpha(col, 0.4)) : TortadorUI.Brush(ThemePalette.CardBorder(this)),
+                Background = isOn ? TortadorUI.Brush(TortadorUI.WithAlpha(couleur, 0.08)) : TortadorUI.Brush(ThemePalette.CardBackground(this)),
+                BorderBrush = isOn ? TortadorUI.Brush(TortadorUI.WithAlpha(couleur, 0.4)) : TortadorUI.Brush(ThemePalette.CardBorder(this)),
                 BorderThickness = new Thickness(isOn ? 1.5 : 1),
-                Child = col2,
+                Child = colonne,
             };
             // The whole panel is rebuilt so only one pill shows as selected.
             pill.Tapped += (_, _) => { _priorite = titre; BuildPriorites(); };
@@ -162,13 +162,13 @@ public sealed partial class TacheFormPage : Page
         StatutPanel.Children.Clear();
         foreach (var (statut, glyph, hex) in Statuts)
         {
-            var col = TortadorUI.Hex(hex);
+            var couleur = TortadorUI.Hex(hex);
             var isOn = _statut == statut;
             var pill = new Border
             {
                 Width = 150, Padding = new Thickness(0, 10, 0, 10),
                 CornerRadius = new CornerRadius(9),
-                Background = isOn ? TortadorUI.Brush(col) : TortadorUI.Brush(ThemePalette.CardBackground(this)),
+                Background = isOn ? TortadorUI.Brush(couleur) : TortadorUI.Brush(ThemePalette.CardBackground(this)),
                 BorderBrush = isOn ? TortadorUI.Brush(Microsoft.UI.Colors.Transparent) : TortadorUI.Brush(ThemePalette.CardBorder(this)),
                 BorderThickness = new Thickness(1),
                 Child = new StackPanel
@@ -177,7 +177,7 @@ public sealed partial class TacheFormPage : Page
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Children =
                     {
-                        new FontIcon { Glyph = glyph, FontSize = 13, Foreground = isOn ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(col) },
+                        new FontIcon { Glyph = glyph, FontSize = 13, Foreground = isOn ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(couleur) },
                         new TextBlock { Text = statut, FontSize = 12, FontWeight = isOn ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal, Foreground = isOn ? TortadorUI.Brush(Microsoft.UI.Colors.White) : TortadorUI.Brush(ThemePalette.TextPrimary(this)) },
                     },
                 },

@@ -641,8 +641,8 @@ public sealed partial class TachesPage : Page
         carte.Tapped += async (_, _) =>
         {
             // The calendar and day list are redrawn only when the dialog reports true.
-            var retour = await RdvDetailDialog.ShowAsync(this, rdv);
-            if (retour)
+            var modifie = await RdvDetailDialog.ShowAsync(this, rdv);
+            if (modifie)
             {
                 BuildCalendrier();
                 AfficherJourSelectionne();
