@@ -246,7 +246,7 @@ public sealed partial class DossierDetailPage : Page
                 {
                     Glyph = glyph,
                     FontSize = 13,
-                    Foreground = isSelected ? TortadorUI.Brush(Colors.White) as Microsoft.UI.Xaml.Media.Brush : (Microsoft.UI.Xaml.Media.Brush?)null,
+                    Foreground = isSelected ? TortadorUI.Brush(Colors.White) : null,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center
                 }

@@ -143,10 +143,9 @@ public sealed partial class DossierListPage : Page
 
         // Statut + responsable à droite
         var right = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
-        // The pattern fallback yields an empty Border if Badge returns something that is not a
-        // Border, so the cast on the next line cannot fail.
-        right.Children.Add(TortadorUI.Badge(statut, CouleurStatutHex(statut), 11) is var sb ? sb : new Border());
-        ((Border)right.Children[right.Children.Count - 1]).HorizontalAlignment = HorizontalAlignment.Right;
+        var badge = TortadorUI.Badge(statut, CouleurStatutHex(statut), 11);
+        badge.HorizontalAlignment = HorizontalAlignment.Right;
+        right.Children.Add(badge);
         right.Children.Add(new TextBlock
         {
             Text = string.IsNullOrEmpty(dossier.Responsable) ? "Aucun responsable" : dossier.Responsable,

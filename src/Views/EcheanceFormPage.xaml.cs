@@ -66,7 +66,7 @@ public sealed partial class EcheanceFormPage : Page
         var date = DateEcheancePicker.Date?.DateTime ?? DateTime.Now;
         // Text that does not parse saves as no amount; invariant culture matches the display
         // above, e.g. 1234.5. Float takes no thousands separator, so "1234,5" is not read as 12345.
-        double? montant = double.TryParse(MontantBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var m) ? m : (double?)null;
+        double? montant = double.TryParse(MontantBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var m) ? m : null;
 
         bool ok;
         if (_existing is not null)

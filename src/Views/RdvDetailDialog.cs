@@ -58,9 +58,7 @@ public static class RdvDetailDialog
             switch (mode)
             {
                 case Mode.Detail:
-                    // The mode crosses into VueDetail as an int and is cast back here, so the enum
-                    // values must stay in step with the casts in VueDetail.
-                    contenu.Content = VueDetail(contexte, rdv, store, dialog, () => modifie = true, nm => { mode = (Mode)nm; Refresh(); }, t => suppression = t);
+                    contenu.Content = VueDetail(contexte, rdv, store, dialog, () => modifie = true, nm => { mode = nm; Refresh(); }, t => suppression = t);
                     // An empty button text hides that button, leaving only Fermer in detail mode.
                     dialog.PrimaryButtonText = "";
                     dialog.SecondaryButtonText = "";
@@ -129,7 +127,7 @@ public static class RdvDetailDialog
     }
 
     private static StackPanel VueDetail(FrameworkElement contexte, RendezVous rdv, RdvStore store,
-        ContentDialog dialog, Action marquerModifie, Action<int> changerMode, Action<Task> suppressionEnCours)
+        ContentDialog dialog, Action marquerModifie, Action<Mode> changerMode, Action<Task> suppressionEnCours)
     {
         var col = new StackPanel { Spacing = 10 };
         col.Children.Add(LigneRdv(contexte, "\uE77B", "Client", rdv.NomAffiche));
@@ -143,11 +141,11 @@ public static class RdvDetailDialog
         for (int i = 0; i < 3; i++) boutons.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         var btnModifier = new Button { Content = "Modifier", HorizontalAlignment = HorizontalAlignment.Stretch };
-        btnModifier.Click += (_, _) => changerMode((int)Mode.Modifier);
+        btnModifier.Click += (_, _) => changerMode(Mode.Modifier);
         Grid.SetColumn(btnModifier, 0);
 
         var btnReprog = new Button { Content = "Reprogrammer", HorizontalAlignment = HorizontalAlignment.Stretch };
-        btnReprog.Click += (_, _) => changerMode((int)Mode.Reprogrammer);
+        btnReprog.Click += (_, _) => changerMode(Mode.Reprogrammer);
         Grid.SetColumn(btnReprog, 1);
 
         var btnSupprimer = new Button { Content = "Supprimer", HorizontalAlignment = HorizontalAlignment.Stretch, Foreground = TortadorUI.Brush("#FF3B30") };
