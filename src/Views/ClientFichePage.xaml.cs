@@ -358,7 +358,7 @@ public sealed partial class ClientFichePage : Page
     private Border LigneAppel(AppelSupabase appel)
     {
         var urgent = appel.EstUrgent;
-        var couleur = TortadorUI.Hex(urgent ? "#FF3B30" : "#1AA3A6");
+        var couleur = TortadorUI.Hex(urgent ? "#FF3B30" : TortadorUI.TealHex);
 
         var stack = new StackPanel { Spacing = 6 };
 
@@ -409,7 +409,7 @@ public sealed partial class ClientFichePage : Page
         if (!string.IsNullOrEmpty(appel.AudioUrl))
         {
             // The player gets the same colour as the call header, red when urgent.
-            stack.Children.Add(new BarreAudio(this, appel.Id, appel.AudioUrl!, urgent ? "#FF3B30" : "#1AA3A6"));
+            stack.Children.Add(new BarreAudio(this, appel.Id, appel.AudioUrl!, urgent ? "#FF3B30" : TortadorUI.TealHex));
         }
 
         var transcription = (appel.Transcription ?? "").Trim();

@@ -55,7 +55,7 @@ public sealed partial class ClientListPage : Page
     private void BuildFiltres()
     {
         FiltresPanel.Children.Clear();
-        FiltresPanel.Children.Add(TortadorUI.Chip(this, "Tous", _filtreStatut == null, "#1AA3A6",
+        FiltresPanel.Children.Add(TortadorUI.Chip(this, "Tous", _filtreStatut == null, TortadorUI.TealHex,
             () => { _filtreStatut = null; BuildFiltres(); Afficher(); }));
         foreach (var statut in Statuts)
         {

@@ -44,7 +44,7 @@ public sealed partial class CompteDetailPage : Page
     private void BuildFiltres()
     {
         FiltresPanel.Children.Clear();
-        FiltresPanel.Children.Add(TortadorUI.Chip(this, "Toutes", _filtrePointees is null, "#1AA3A6",
+        FiltresPanel.Children.Add(TortadorUI.Chip(this, "Toutes", _filtrePointees is null, TortadorUI.TealHex,
             () => { _filtrePointees = null; BuildFiltres(); Refresh(); }));
         FiltresPanel.Children.Add(TortadorUI.Chip(this, "✓ Pointées", _filtrePointees == true, "#33C759",
             () => { _filtrePointees = _filtrePointees == true ? null : true; BuildFiltres(); Refresh(); }));

@@ -239,7 +239,7 @@ public sealed partial class DossierDetailPage : Page
             {
                 Padding = new Microsoft.UI.Xaml.Thickness(10, 7, 10, 7),
                 CornerRadius = i == 0 ? new Microsoft.UI.Xaml.CornerRadius(8, 0, 0, 8) : new Microsoft.UI.Xaml.CornerRadius(0, 8, 8, 0),
-                Background = isSelected ? TortadorUI.Brush("#1AA3A6") : TortadorUI.Brush(ThemePalette.CardBackground(this)),
+                Background = isSelected ? TortadorUI.Brush(TortadorUI.TealHex) : TortadorUI.Brush(ThemePalette.CardBackground(this)),
                 BorderBrush = TortadorUI.Brush(ThemePalette.CardBorder(this)),
                 BorderThickness = new Microsoft.UI.Xaml.Thickness(1),
                 Child = new FontIcon

@@ -52,7 +52,7 @@ public sealed partial class DossierListPage : Page
     private void BuildFiltres()
     {
         FiltresPanel.Children.Clear();
-        FiltresPanel.Children.Add(TortadorUI.Chip(this, "Tous", _filtreStatut == null, "#1AA3A6", () =>
+        FiltresPanel.Children.Add(TortadorUI.Chip(this, "Tous", _filtreStatut == null, TortadorUI.TealHex, () =>
         {
             _filtreStatut = null;
             // Chips are rebuilt so their selected state follows the new _filtreStatut value; the

@@ -81,7 +81,7 @@ public sealed partial class FacturationPage : Page
     private void BuildFiltres()
     {
         FiltresPanel.Children.Clear();
-        FiltresPanel.Children.Add(TortadorUI.Chip(this, "Tous", _filtreType == null, "#1AA3A6", () => { _filtreType = null; BuildFiltres(); Afficher(); }));
+        FiltresPanel.Children.Add(TortadorUI.Chip(this, "Tous", _filtreType == null, TortadorUI.TealHex, () => { _filtreType = null; BuildFiltres(); Afficher(); }));
         foreach (var type in Types)
         {
             FiltresPanel.Children.Add(TortadorUI.Chip(this, type, _filtreType == type, CouleurTypeHex(type), () =>

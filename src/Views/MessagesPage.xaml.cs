@@ -111,7 +111,7 @@ public sealed partial class MessagesPage : Page
 
     private Border LigneConversation(Conversation conv)
     {
-        var teal = TortadorUI.Hex("#1AA3A6");
+        var teal = TortadorUI.Hex(TortadorUI.TealHex);
         // Selection is compared by Id rather than by reference, so a row stays highlighted after
         // the conversation list is reloaded with new instances.
         var selectionne = _selection?.Id == conv.Id;
@@ -266,7 +266,7 @@ public sealed partial class MessagesPage : Page
 
     private StackPanel Bulle(ChatMessageRecord message)
     {
-        var teal = TortadorUI.Hex("#1AA3A6");
+        var teal = TortadorUI.Hex(TortadorUI.TealHex);
         var deMoi = message.EstDeMoi;
 
         var colonne = new StackPanel

@@ -193,7 +193,7 @@ public static class RdvDetailDialog
         var grid = new Grid { ColumnSpacing = 10 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        var icon = new FontIcon { Glyph = glyph, FontSize = 13, Foreground = TortadorUI.Brush("#1AA3A6"), Width = 20, VerticalAlignment = VerticalAlignment.Center };
+        var icon = new FontIcon { Glyph = glyph, FontSize = 13, Foreground = TortadorUI.Brush(TortadorUI.TealHex), Width = 20, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(icon, 0);
         var col = new StackPanel { Spacing = 1 };
         col.Children.Add(new TextBlock { Text = label, FontSize = 10, Foreground = TortadorUI.Brush(TextSecondary(contexte)) });

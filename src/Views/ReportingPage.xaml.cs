@@ -76,7 +76,7 @@ public sealed partial class ReportingPage : Page
         PeriodePanel.Children.Clear();
         foreach (var periode in Periodes)
         {
-            PeriodePanel.Children.Add(TortadorUI.Chip(this, periode, _periode == periode, "#1AA3A6", () =>
+            PeriodePanel.Children.Add(TortadorUI.Chip(this, periode, _periode == periode, TortadorUI.TealHex, () =>
             {
                 _periode = periode;
                 // Only the chip row is rebuilt, which redraws which chip is selected.

@@ -99,7 +99,7 @@ public sealed partial class TachesPage : Page
                 Padding = new Thickness(12, 5, 12, 5),
                 CornerRadius = new CornerRadius(12),
                 Background = selected
-                    ? TortadorUI.Brush("#1AA3A6")
+                    ? TortadorUI.Brush(TortadorUI.TealHex)
                     : TortadorUI.Brush(ThemePalette.CardBackground(this)),
                 BorderBrush = TortadorUI.Brush(ThemePalette.CardBorder(this)),
                 BorderThickness = new Thickness(1),
@@ -254,7 +254,7 @@ public sealed partial class TachesPage : Page
 
     private Border CelluleJour(DateTime date, List<string> priorites)
     {
-        var teal = TortadorUI.Hex("#1AA3A6");
+        var teal = TortadorUI.Hex(TortadorUI.TealHex);
         var estSelectionne = date.Date == _jourSelectionne.Date;
         // Today gets a filled teal disc instead of plain text, even when it is also the selected
         // day.
@@ -492,7 +492,7 @@ public sealed partial class TachesPage : Page
         };
 
         carte.PointerEntered += (_, _) =>
-            carte.BorderBrush = TortadorUI.Brush(TortadorUI.WithAlpha(TortadorUI.Hex("#1AA3A6"), 0.4));
+            carte.BorderBrush = TortadorUI.Brush(TortadorUI.WithAlpha(TortadorUI.Hex(TortadorUI.TealHex), 0.4));
         carte.PointerExited += (_, _) =>
             carte.BorderBrush = TortadorUI.Brush(ThemePalette.CardBorder(this));
         carte.Tapped += (_, _) => { Frame.Navigate(typeof(TacheFormPage), tache); };
@@ -540,7 +540,7 @@ public sealed partial class TachesPage : Page
 
     private Border LigneRdv(RendezVous rdv)
     {
-        var teal = TortadorUI.Hex("#1AA3A6");
+        var teal = TortadorUI.Hex(TortadorUI.TealHex);
         var grid = new Grid { ColumnSpacing = 10, Padding = new Thickness(10, 9, 10, 9) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

@@ -83,7 +83,7 @@ public static class Transcription
     {
         // Agent bubbles derive their label, fill and border from this one colour at alpha 0.85,
         // 0.16 and 0.3.
-        var accent = TortadorUI.Hex("#1AA3A6"); // teal Vélia, identique à la vue iOS
+        var accent = TortadorUI.Hex(TortadorUI.TealHex); // teal Vélia, identique à la vue iOS
         var estAgent = tour.EstAgent;
 
         return new StackPanel
