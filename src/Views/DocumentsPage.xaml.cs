@@ -67,13 +67,13 @@ public sealed partial class DocumentsPage : Page
         DocumentsList.Visibility = filtres.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    private void OnRechercheChanged(object sender, Microsoft.UI.Xaml.Controls.TextChangedEventArgs e)
+    private void OnRechercheChanged(object sender, TextChangedEventArgs e)
         => Refresh();
 
     private void OnAjouterClick(object sender, RoutedEventArgs e)
         => Frame.Navigate(typeof(DocumentAjoutPage));
 
-    private void OnDocumentClick(object sender, Microsoft.UI.Xaml.Controls.ItemClickEventArgs e)
+    private void OnDocumentClick(object sender, ItemClickEventArgs e)
     {
         if (e.ClickedItem is DocumentSupabase document)
             Frame.Navigate(typeof(DocumentDetailPage), document);

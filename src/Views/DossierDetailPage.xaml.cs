@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Media;
 using LanmeZa.Models;
 using LanmeZa.Services;
-using LanmeZa.Views;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT;
@@ -21,9 +20,9 @@ namespace LanmeZa.Views;
 
 public sealed partial class DossierDetailPage : Page
 {
-    private LanmeZa.Models.DossierSupabase? _dossier;
-    private readonly LanmeZa.Services.DossierStore _store = LanmeZa.Services.DossierStore.Shared;
-    private readonly LanmeZa.Services.FichierDossierStore _fichiers = LanmeZa.Services.FichierDossierStore.Shared;
+    private DossierSupabase? _dossier;
+    private readonly DossierStore _store = DossierStore.Shared;
+    private readonly FichierDossierStore _fichiers = FichierDossierStore.Shared;
     private static readonly CultureInfo Fr = new("fr-FR");
     private string _recherche = "";
     private string _vueMode = "grille";
@@ -138,7 +137,7 @@ public sealed partial class DossierDetailPage : Page
             var removeBtn = new HyperlinkButton
             {
                 Content = new FontIcon { Glyph = "\uE711", FontSize = 11 },
-                Padding = new Microsoft.UI.Xaml.Thickness(2, 0, 0, 0),
+                Padding = new Thickness(2, 0, 0, 0),
                 MinWidth = 0
             };
             ToolTipService.SetToolTip(removeBtn, "Pièce reçue");
@@ -148,11 +147,11 @@ public sealed partial class DossierDetailPage : Page
 
             PiecesPanel.Children.Add(new Border
             {
-                Padding = new Microsoft.UI.Xaml.Thickness(10, 3, 6, 3),
-                CornerRadius = new Microsoft.UI.Xaml.CornerRadius(12),
+                Padding = new Thickness(10, 3, 6, 3),
+                CornerRadius = new CornerRadius(12),
                 Background = TortadorUI.Brush(TortadorUI.WithAlpha(TortadorUI.Hex("#FF9500"), 0.1)),
                 BorderBrush = TortadorUI.Brush(TortadorUI.WithAlpha(TortadorUI.Hex("#FF9500"), 0.3)),
-                BorderThickness = new Microsoft.UI.Xaml.Thickness(1),
+                BorderThickness = new Thickness(1),
                 Child = row
             });
         }
@@ -237,11 +236,11 @@ public sealed partial class DossierDetailPage : Page
             bool isSelected = _vueMode == mode;
             var btn = new Border
             {
-                Padding = new Microsoft.UI.Xaml.Thickness(10, 7, 10, 7),
-                CornerRadius = i == 0 ? new Microsoft.UI.Xaml.CornerRadius(8, 0, 0, 8) : new Microsoft.UI.Xaml.CornerRadius(0, 8, 8, 0),
+                Padding = new Thickness(10, 7, 10, 7),
+                CornerRadius = i == 0 ? new CornerRadius(8, 0, 0, 8) : new CornerRadius(0, 8, 8, 0),
                 Background = isSelected ? TortadorUI.Brush(TortadorUI.TealHex) : TortadorUI.Brush(ThemePalette.CardBackground(this)),
                 BorderBrush = TortadorUI.Brush(ThemePalette.CardBorder(this)),
-                BorderThickness = new Microsoft.UI.Xaml.Thickness(1),
+                BorderThickness = new Thickness(1),
                 Child = new FontIcon
                 {
                     Glyph = glyph,
@@ -327,10 +326,10 @@ public sealed partial class DossierDetailPage : Page
         panel.Children.Add(new Border
         {
             Width = 90, Height = 90,
-            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(14),
+            CornerRadius = new CornerRadius(14),
             Background = TortadorUI.Brush(TortadorUI.WithAlpha(color, 0.08)),
             BorderBrush = TortadorUI.Brush(TortadorUI.WithAlpha(color, 0.15)),
-            BorderThickness = new Microsoft.UI.Xaml.Thickness(1),
+            BorderThickness = new Thickness(1),
             Child = new FontIcon { Glyph = fichier.Glyph, FontSize = 34, Foreground = TortadorUI.Brush(color), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
         });
         panel.Children.Add(new TextBlock
@@ -350,12 +349,12 @@ public sealed partial class DossierDetailPage : Page
         // whose item width is 150.
         var carte = new Border
         {
-            Margin = new Microsoft.UI.Xaml.Thickness(0, 0, 14, 14),
-            Padding = new Microsoft.UI.Xaml.Thickness(8, 10, 8, 10),
-            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(12),
+            Margin = new Thickness(0, 0, 14, 14),
+            Padding = new Thickness(8, 10, 8, 10),
+            CornerRadius = new CornerRadius(12),
             Background = TortadorUI.Brush(ThemePalette.CardBackground(this)),
             BorderBrush = TortadorUI.Brush(ThemePalette.CardBorder(this)),
-            BorderThickness = new Microsoft.UI.Xaml.Thickness(1),
+            BorderThickness = new Thickness(1),
             Child = panel,
             ContextFlyout = MenuFichier(fichier)
         };
@@ -367,7 +366,7 @@ public sealed partial class DossierDetailPage : Page
     {
         var color = TortadorUI.Hex(fichier.IconColorHex);
 
-        var grid = new Grid { ColumnSpacing = 12, Padding = new Microsoft.UI.Xaml.Thickness(10, 8, 10, 8) };
+        var grid = new Grid { ColumnSpacing = 12, Padding = new Thickness(10, 8, 10, 8) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -375,7 +374,7 @@ public sealed partial class DossierDetailPage : Page
         var icone = new Border
         {
             Width = 36, Height = 36,
-            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(8),
+            CornerRadius = new CornerRadius(8),
             Background = TortadorUI.Brush(TortadorUI.WithAlpha(color, 0.1)),
             Child = new FontIcon { Glyph = fichier.Glyph, FontSize = 16, Foreground = TortadorUI.Brush(color), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
         };
@@ -400,7 +399,7 @@ public sealed partial class DossierDetailPage : Page
 
         var ligne = new Border
         {
-            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(8),
+            CornerRadius = new CornerRadius(8),
             Child = grid,
             ContextFlyout = MenuFichier(fichier)
         };

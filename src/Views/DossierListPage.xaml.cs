@@ -101,7 +101,7 @@ public sealed partial class DossierListPage : Page
         // AfficherDossiers lists it under "En cours" too.
         var statut = string.IsNullOrEmpty(dossier.Statut) ? "En cours" : dossier.Statut;
 
-        var grid = new Grid { ColumnSpacing = 12, Padding = new Microsoft.UI.Xaml.Thickness(16, 10, 16, 10) };
+        var grid = new Grid { ColumnSpacing = 12, Padding = new Thickness(16, 10, 16, 10) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -110,7 +110,7 @@ public sealed partial class DossierListPage : Page
         var iconBorder = new Border
         {
             Width = 40, Height = 40,
-            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(10),
+            CornerRadius = new CornerRadius(10),
             Background = TortadorUI.Brush(TortadorUI.WithAlpha(clientColor, 0.15))
         };
         var icon = new FontIcon
@@ -161,8 +161,8 @@ public sealed partial class DossierListPage : Page
 
         var ligne = new Border
         {
-            Margin = new Microsoft.UI.Xaml.Thickness(8, 0, 8, 0),
-            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(8),
+            Margin = new Thickness(8, 0, 8, 0),
+            CornerRadius = new CornerRadius(8),
             Child = grid
         };
         ligne.PointerEntered += (_, _) => ligne.Background = TortadorUI.Brush(ThemePalette.HoverOverlay(this));

@@ -36,9 +36,9 @@ public sealed partial class DossierPickerDialog : ContentDialog
         AucunResultatText.Visibility = list.Count == 0 ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
     }
 
-    private void OnRechercheChanged(object sender, Microsoft.UI.Xaml.Controls.TextChangedEventArgs e) => Rafraichir();
+    private void OnRechercheChanged(object sender, TextChangedEventArgs e) => Rafraichir();
 
-    private void OnDossierClick(object sender, Microsoft.UI.Xaml.Controls.ItemClickEventArgs e)
+    private void OnDossierClick(object sender, ItemClickEventArgs e)
     {
         Selection = e.ClickedItem as DossierSupabase;
         Hide();

@@ -44,7 +44,7 @@ public sealed partial class EcheancesPage : Page
     {
         if (sender is Button btn && btn.Tag is string id)
         {
-            var echeance = System.Linq.Enumerable.FirstOrDefault(_store.Echeances, x => x.Id == id);
+            var echeance = _store.Echeances.FirstOrDefault(x => x.Id == id);
             // An id no longer in the store opens nothing.
             if (echeance != null)
                 Frame.Navigate(typeof(EcheanceFormPage), echeance);

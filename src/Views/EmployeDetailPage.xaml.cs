@@ -345,7 +345,7 @@ public sealed partial class EmployeDetailPage : Page
         CongesPanel.Children.Add(TortadorUI.Card(this, pile, padding: 0));
     }
 
-    private async void OnAjouterCongeClick(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
+    private async void OnAjouterCongeClick(object sender, TappedRoutedEventArgs e)
     {
         // An absence needs a cabinet id. Without one the dialog is never opened.
         if (_employe is null || string.IsNullOrEmpty(_employe.CabinetId))
@@ -552,7 +552,7 @@ public sealed partial class EmployeDetailPage : Page
     /// l'interrupteur « toute la semaine » permet de cocher plusieurs jours
     /// et de créer le créneau pour chacun d'un seul coup.
     /// </summary>
-    private async void OnAjouterHoraireClick(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
+    private async void OnAjouterHoraireClick(object sender, TappedRoutedEventArgs e)
     {
         // A slot needs a cabinet id. Without one the form is never opened.
         if (_employe is null || string.IsNullOrEmpty(_employe.CabinetId))

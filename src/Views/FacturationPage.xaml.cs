@@ -60,7 +60,7 @@ public sealed partial class FacturationPage : Page
         void Ajouter(int colonne, string titre, string valeur, string couleurHex)
         {
             var p = new StackPanel { Spacing = 2, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            p.Children.Add(new TextBlock { Text = valeur, FontSize = 15, FontWeight = Microsoft.UI.Text.FontWeights.Bold,
+            p.Children.Add(new TextBlock { Text = valeur, FontSize = 15, FontWeight = FontWeights.Bold,
                 HorizontalAlignment = HorizontalAlignment.Center, Foreground = TortadorUI.Brush(couleurHex) });
             p.Children.Add(new TextBlock { Text = titre, FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center,
                 Foreground = TortadorUI.Brush(ThemePalette.TextSecondary(this)) });
@@ -137,7 +137,7 @@ public sealed partial class FacturationPage : Page
 
         // Infos centre.
         var info = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-        info.Children.Add(new TextBlock { Text = doc.Numero, FontSize = 13, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+        info.Children.Add(new TextBlock { Text = doc.Numero, FontSize = 13, FontWeight = FontWeights.SemiBold });
 
         var clientLigne = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         clientLigne.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(doc.ClientNom) ? "Sans client" : doc.ClientNom,
@@ -153,7 +153,7 @@ public sealed partial class FacturationPage : Page
 
         // Total droite.
         var droite = new StackPanel { Spacing = 2, HorizontalAlignment = HorizontalAlignment.Right };
-        droite.Children.Add(new TextBlock { Text = doc.TotalTTCFormate, FontSize = 12, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Right });
+        droite.Children.Add(new TextBlock { Text = doc.TotalTTCFormate, FontSize = 12, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Right });
         var badge = TortadorUI.Badge(statut, CouleurStatutHex(statut), 10);
         badge.HorizontalAlignment = HorizontalAlignment.Right;
         droite.Children.Add(badge);
@@ -248,8 +248,8 @@ public sealed partial class FacturationPage : Page
         // Lines are loaded before generating the PDF, because documents from the list may have
         // none attached.
         doc.Lignes = await _store.ChargerLignesAsync(doc.Id);
-        var chemin = LanmeZa.Services.DevisPdfService.Generer(doc);
-        LanmeZa.Services.ShareService.PartagerDevis(doc, chemin);
+        var chemin = DevisPdfService.Generer(doc);
+        ShareService.PartagerDevis(doc, chemin);
         // The status is set to "Envoyé" as soon as the share call returns, whatever the user does
         // in the share flow.
         doc.Statut = "Envoyé";

@@ -45,7 +45,7 @@ public sealed partial class FactureDetailPage : Page
         var lignes = await _store.ChargerLignesAsync(_doc.Id);
         // An empty document still gets one blank line so the grid always shows an editable row;
         // saving then persists that blank line.
-        _doc.Lignes = lignes.Count > 0 ? lignes : new System.Collections.Generic.List<LigneDocument> { new() };
+        _doc.Lignes = lignes.Count > 0 ? lignes : new List<LigneDocument> { new() };
         RebuildLignes();
         UpdateTotaux();
     }

@@ -71,7 +71,7 @@ public sealed partial class MessagesPage : Page
         HorsLigneBadge.Visibility = connecte ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    private async System.Threading.Tasks.Task ChargerConversationsAsync()
+    private async Task ChargerConversationsAsync()
     {
         ConversationsRing.IsActive = true;
         ConversationsRing.Visibility = Visibility.Visible;
@@ -222,7 +222,7 @@ public sealed partial class MessagesPage : Page
         return ligne;
     }
 
-    private async System.Threading.Tasks.Task OuvrirConversationAsync(Conversation conv)
+    private async Task OuvrirConversationAsync(Conversation conv)
     {
         _selection = conv;
         // The store is told which thread is open before messages load, and the list is redrawn so
@@ -319,7 +319,7 @@ public sealed partial class MessagesPage : Page
             await EnvoyerAsync();
     }
 
-    private async System.Threading.Tasks.Task EnvoyerAsync()
+    private async Task EnvoyerAsync()
     {
         // Nothing is sent without an open conversation or with blank text. The box is cleared
         // before the await, so a second Enter during the send finds it empty and returns.

@@ -195,7 +195,7 @@ public sealed partial class ParametresPage : Page
         // Each save starts its own timer, and each timer stops after its first tick. Quick
         // repeated saves can therefore hide the message earlier than two seconds after the last
         // click.
-        var timer = new Microsoft.UI.Xaml.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
         timer.Tick += (_, _) => { ProfilSuccesText.Visibility = Visibility.Collapsed; timer.Stop(); };
         timer.Start();
     }
