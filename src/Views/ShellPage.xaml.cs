@@ -75,13 +75,13 @@ public sealed partial class ShellPage : Page
         MenuPanel.Children.Clear();
         _boutonsParItem.Clear();
         var role = _auth.Role;
-        var autorises = SidebarItemInfo.AllItems.Where(i => SidebarItemInfo.EstAutorise(i, role)).ToList();
+        var autorises = SidebarItemInfo.AllItems.Where(i => i.EstAutorise(role)).ToList();
 
         // Sections follow SectionOrder, not item order; a section with no authorised item gets no
         // header.
         foreach (var section in SidebarItemInfo.SectionOrder)
         {
-            var items = autorises.Where(i => SidebarItemInfo.Section(i) == section).ToList();
+            var items = autorises.Where(i => i.Section() == section).ToList();
             if (items.Count == 0) continue;
             // Entête de section
             MenuPanel.Children.Add(new TextBlock
@@ -116,7 +116,7 @@ public sealed partial class ShellPage : Page
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         // Icône dans une pastille arrondie (taille 28, coin 8, fond = couleur de l'icône en transparence)
-        var iconColor = ColorFromHex(SidebarItemInfo.ColorHex(item));
+        var iconColor = ColorFromHex(item.ColorHex());
         // Alpha 38 out of 255 gives about 15% opacity of the icon colour for the pastille.
         var iconBox = new Border
         {
@@ -125,7 +125,7 @@ public sealed partial class ShellPage : Page
         };
         var icon = new FontIcon
         {
-            Glyph = SidebarItemInfo.Glyph(item),
+            Glyph = item.Glyph(),
             FontSize = 13,
             Foreground = new SolidColorBrush(iconColor),
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -136,7 +136,7 @@ public sealed partial class ShellPage : Page
 
         var label = new TextBlock
         {
-            Text = SidebarItemInfo.Label(item),
+            Text = item.Label(),
             VerticalAlignment = VerticalAlignment.Center,
             FontSize = 14,
             FontWeight = item == SidebarItem.Dashboard ? FontWeights.SemiBold : FontWeights.Normal,
