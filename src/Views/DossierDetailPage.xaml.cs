@@ -317,7 +317,6 @@ public sealed partial class DossierDetailPage : Page
         }
     }
 
-
     private Border CarteFichier(FichierDossier fichier)
     {
         var color = TortadorUI.Hex(fichier.IconColorHex);

@@ -82,32 +82,32 @@ public sealed partial class ParametresPage : Page
     // ─── Menu latéral ───
     private void BuildMenu()
     {
-		// Clears the panel and the Id-to-pill map together so a rebuild neither duplicates entries
-		// nor keeps pills that are no longer shown.
-		MenuPanel.Children.Clear();
+        // Clears the panel and the Id-to-pill map together so a rebuild neither duplicates entries
+        // nor keeps pills that are no longer shown.
+        MenuPanel.Children.Clear();
         _boutons.Clear();
         var autorises = ItemsFiltres().ToList();
 
-		foreach (var (titre, ids) in Sections)
+        foreach (var (titre, ids) in Sections)
         {
-			var items = autorises.Where(i => ids.Contains(i.Id)).ToList();
-			// A section whose items are all filtered out is skipped, header included. For example,
-			// CABINET disappears for a role other than "gerant".
-			if (items.Count == 0) continue;
-			MenuPanel.Children.Add(new TextBlock
+            var items = autorises.Where(i => ids.Contains(i.Id)).ToList();
+            // A section whose items are all filtered out is skipped, header included. For example,
+            // CABINET disappears for a role other than "gerant".
+            if (items.Count == 0) continue;
+            MenuPanel.Children.Add(new TextBlock
             {
-				Text = titre, FontSize = 10, FontWeight = FontWeights.SemiBold,
-				Foreground = TortadorUI.Brush(ThemePalette.TextTertiary(this)),
-				Margin = new Thickness(18, 10, 0, 3)
-			});
-			foreach (var item in items)
+                Text = titre, FontSize = 10, FontWeight = FontWeights.SemiBold,
+                Foreground = TortadorUI.Brush(ThemePalette.TextTertiary(this)),
+                Margin = new Thickness(18, 10, 0, 3)
+            });
+            foreach (var item in items)
             {
-				var border = BuildMenuItem(item);
-				_boutons[item.Id] = border;
-				MenuPanel.Children.Add(border);
-			}
-		}
-	}
+                var border = BuildMenuItem(item);
+                _boutons[item.Id] = border;
+                MenuPanel.Children.Add(border);
+            }
+        }
+    }
 
     private Border BuildMenuItem(ParametresItem item)
     {
@@ -127,10 +127,10 @@ public sealed partial class ParametresPage : Page
         _selection = id;
         foreach (var (itemId, border) in _boutons)
         {
-			// First throws if no item has this Id. This holds because _boutons keys only ever come
-			// from TousLesItems.
-			var couleur = TortadorUI.Hex((TousLesItems.First(i => i.Id == itemId)).ColorHex);
-			var selectionne = itemId == id;
+            // First throws if no item has this Id. This holds because _boutons keys only ever come
+            // from TousLesItems.
+            var couleur = TortadorUI.Hex(TousLesItems.First(i => i.Id == itemId).ColorHex);
+            var selectionne = itemId == id;
 
             border.Background = TortadorUI.Brush(selectionne ? ThemePalette.SelectedItemBackground(this) : Microsoft.UI.Colors.Transparent);
 
@@ -151,7 +151,7 @@ public sealed partial class ParametresPage : Page
                     titreText.Foreground = TortadorUI.Brush(selectionne ? ThemePalette.TextPrimary(this) : ThemePalette.TextSecondary(this));
                 }
             }
-		}
+        }
 
         // Exactly one panel is visible afterwards. Panels 5 and 6 are reachable only through their
         // pills, and those pills are built only for allowed roles.
@@ -287,8 +287,8 @@ public sealed partial class ParametresPage : Page
         // this page. It is skipped if there is no window or its content is not a FrameworkElement.
         if (App.MainAppWindow?.Content is FrameworkElement contenu)
             ThemeApplier.ApplyTheme(contenu, theme);
-// Rebuilds the picker so the highlight moves to the newly chosen theme.
-BuildThemePicker();
+        // Rebuilds the picker so the highlight moves to the newly chosen theme.
+        BuildThemePicker();
     }
 
     private void BuildAccentPicker()

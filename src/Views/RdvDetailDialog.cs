@@ -176,7 +176,6 @@ public static class RdvDetailDialog
         };
         Grid.SetColumn(btnSupprimer, 2);
 
-
         boutons.Children.Add(btnModifier);
         boutons.Children.Add(btnReprog);
         boutons.Children.Add(btnSupprimer);
