@@ -75,7 +75,7 @@ public sealed partial class MessagesStore : ObservableObject
     }
 
     /// <summary>Conserve le dispatcher pour remonter les événements temps réel.</summary>
-    public void Attacher(DispatcherQueue fileEditeur) { _file = fileEditeur; }
+    public void Attacher(DispatcherQueue file) { _file = file; }
 
     /// <summary>Démarre le temps réel des messages (idempotent).</summary>
     public async Task DemarrerTempsReelAsync()
@@ -223,7 +223,7 @@ public sealed partial class MessagesStore : ObservableObject
             // Newest first; conversations with no date (MinValue) fall to the end and are ordered
             // by name, ignoring case.
             var triees = construites
-                .OrderByDescending(c => c.DateDernierMessage == DateTime.MinValue ? DateTime.MinValue : c.DateDernierMessage)
+                .OrderByDescending(c => c.DateDernierMessage)
                 .ThenBy(c => c.Contact, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
@@ -256,11 +256,10 @@ public sealed partial class MessagesStore : ObservableObject
                          || (m.ExpediteurId == collegueId && m.DestinataireId == myId))
                 .ToList();
 
-            string moi = myId;
             Messages.Clear();
             foreach (var m in echanges)
             {
-                m.EstDeMoi = m.ExpediteurId == moi;
+                m.EstDeMoi = m.ExpediteurId == myId;
                 Messages.Add(m);
             }
             // Marking as read runs after the list is shown, and its failures are swallowed inside

@@ -30,12 +30,12 @@ public static class StockageLocal
 
     public static string RacineCabinet(string cabinetId)
     {
-        var bureau = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var fichier = Path.Combine(bureau, "Tortador", cabinetId);
+        var donneesLocales = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var racine = Path.Combine(donneesLocales, "Tortador", cabinetId);
         // Creates the folder as a side effect, so every path helper guarantees the directory
         // exists.
-        Directory.CreateDirectory(fichier);
-        return fichier;
+        Directory.CreateDirectory(racine);
+        return racine;
     }
 
     public static async Task<List<T>> LireAsync<T>(string cabinetId, string collection)
