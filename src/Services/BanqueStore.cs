@@ -25,7 +25,7 @@ namespace LanmeZa.Services
         /// Holds every transaction of the cabinet across all accounts; Transactions holds only the
         /// shown account's lines, and saving always writes this list.
         /// </summary>
-        readonly System.Collections.Generic.List<TransactionSupabase> _toutesTransactions = new();
+        readonly List<TransactionSupabase> _toutesTransactions = new();
 
         [ObservableProperty] private bool isLoading;
         [ObservableProperty] private string errorMessage;
@@ -68,7 +68,7 @@ namespace LanmeZa.Services
                 foreach (var compte in comptes.OrderBy(c => c.Banque ?? ""))
                     Comptes.Add(compte);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 ErrorMessage = "Erreur de chargement: " + ex.Message;
             }
@@ -95,7 +95,7 @@ namespace LanmeZa.Services
                     Comptes.ToList());
                 return true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 ErrorMessage = "Erreur d'enregistrement: " + ex.Message;
                 return false;
@@ -116,7 +116,7 @@ namespace LanmeZa.Services
 
             Comptes.Add(new CompteBancaireSupabase
             {
-                Id = System.Guid.NewGuid().ToString(),
+                Id = Guid.NewGuid().ToString(),
                 CabinetId = cabinetId,
                 ClientId = clientId,
                 Banque = banque,
@@ -205,7 +205,7 @@ namespace LanmeZa.Services
                     _toutesTransactions);
                 return true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 ErrorMessage = "Erreur d'enregistrement: " + ex.Message;
                 return false;
@@ -229,7 +229,7 @@ namespace LanmeZa.Services
                     Transactions.Add(tx);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 ErrorMessage = "Erreur de chargement: " + ex.Message;
             }
@@ -244,7 +244,7 @@ namespace LanmeZa.Services
             string libelle,
             double montant,
             bool isDebit,
-            System.DateTime date,
+            DateTime date,
             bool pointee)
         {
             if (string.IsNullOrWhiteSpace(libelle))
@@ -254,7 +254,7 @@ namespace LanmeZa.Services
 
             _toutesTransactions.Add(new TransactionSupabase
             {
-                Id = System.Guid.NewGuid().ToString(),
+                Id = Guid.NewGuid().ToString(),
                 CompteId = compteId,
                 Libelle = libelle,
                 Montant = montant,

@@ -16,7 +16,7 @@ public static class DevisPdfService
         // Invariant culture keeps amounts as "1234.50" with a dot whatever the Windows locale, so
         // one document always renders the same.
         var culture = System.Globalization.CultureInfo.InvariantCulture;
-        var document = QuestPDF.Fluent.Document.Create(container =>
+        var document = Document.Create(container =>
         {
             container.Page(page =>
             {

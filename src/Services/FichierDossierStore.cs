@@ -67,7 +67,7 @@ public sealed partial class FichierDossierStore : ObservableObject
                     cabinet_id = cabinetId,
                     nom,
                     storage_path = chemin,
-                    taille_octets = (long)octets.Length,
+                    taille_octets = octets.Length,
                     type_mime = mime
                 });
             }

@@ -56,16 +56,16 @@ public static class SupabaseAdminService
         if (string.IsNullOrWhiteSpace(json)) return;
         try
         {
-            using var doc = System.Text.Json.JsonDocument.Parse(json);
-            if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object
+            using var doc = JsonDocument.Parse(json);
+            if (doc.RootElement.ValueKind == JsonValueKind.Object
                 && doc.RootElement.TryGetProperty("error", out var err)
-                && err.ValueKind == System.Text.Json.JsonValueKind.String)
+                && err.ValueKind == JsonValueKind.String)
             {
                 var message = err.GetString();
                 if (!string.IsNullOrEmpty(message))
                     throw new InvalidOperationException(message);
             }
         }
-        catch (System.Text.Json.JsonException) { }
+        catch (JsonException) { }
     }
 }
