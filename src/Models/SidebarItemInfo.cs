@@ -9,7 +9,7 @@ namespace LanmeZa.Models
         /// Enum.GetValues returns the values sorted by their numeric value.
         /// </summary>
         public static readonly IReadOnlyList<SidebarItem> AllItems =
-            System.Enum.GetValues<SidebarItem>();
+            Enum.GetValues<SidebarItem>();
 
         /// <summary>
         /// These strings must match the values returned by Section() exactly, accents included.

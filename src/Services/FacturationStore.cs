@@ -62,10 +62,10 @@ public sealed partial class FacturationStore : ObservableObject
         // year, so a deleted document never hands its number on to a new one; the result depends
         // on ChargerAsync having run first. Example: with F-2025-004 the highest invoice loaded,
         // GenererNumero("Facture") in 2025 gives F-2025-005.
-        var count = Documents.Where(d => d.Type == type)
+        var suivant = Documents.Where(d => d.Type == type)
             .Select(d => int.TryParse(d.Numero?[(d.Numero.LastIndexOf('-') + 1)..], out var n) ? n : 0)
             .DefaultIfEmpty(0).Max() + 1;
-        return $"{prefix}-{year}-{count:D3}";
+        return $"{prefix}-{year}-{suivant:D3}";
     }
 
     public async Task<DocumentFacturationSupabase?> CreerAsync(string type, string numero)

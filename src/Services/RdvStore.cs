@@ -107,10 +107,9 @@ public sealed partial class RdvStore : ObservableObject
                 ["cabinet_id"] = _cabinetIdCourant,
             }, body);
             // Met à jour localement
-            var idx = Rdvs.ToList().FindIndex(r => r.Id == id);
-            if (idx >= 0)
+            var existing = Rdvs.FirstOrDefault(r => r.Id == id);
+            if (existing != null)
             {
-                var existing = Rdvs[idx];
                 if (date != null) existing.Date = date;
                 if (heure != null) existing.Heure = heure;
                 if (nomClient != null) existing.NomClient = nomClient;
