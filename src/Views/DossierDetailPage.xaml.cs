@@ -125,9 +125,9 @@ public sealed partial class DossierDetailPage : Page
         PiecesIcon.Foreground = TortadorUI.Brush("#FF9500");
         PiecesHeaderText.Text = $"Pièces manquantes ({pieces.Length})";
         PiecesHeaderText.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
-        // Resetting to null restores the theme's default text colour, which the green state had
-        // overridden.
-        PiecesHeaderText.Foreground = null;
+        // The primary text colour replaces the all-present state's secondary one; a null brush
+        // would draw the header transparent.
+        PiecesHeaderText.Foreground = TortadorUI.Brush(ThemePalette.TextPrimary(this));
 
         foreach (var piece in pieces)
         {
@@ -245,7 +245,7 @@ public sealed partial class DossierDetailPage : Page
                 {
                     Glyph = glyph,
                     FontSize = 13,
-                    Foreground = isSelected ? TortadorUI.Brush(Colors.White) : null,
+                    Foreground = isSelected ? TortadorUI.Brush(Colors.White) : TortadorUI.Brush(ThemePalette.TextPrimary(this)),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center
                 }

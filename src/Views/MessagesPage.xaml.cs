@@ -190,7 +190,7 @@ public sealed partial class MessagesPage : Page
             MaxLines = 1,
             TextTrimming = TextTrimming.CharacterEllipsis,
             Foreground = nonLus
-                ? null
+                ? TortadorUI.Brush(ThemePalette.TextPrimary(this))
                 : TortadorUI.Brush(ThemePalette.TextSecondary(this)),
         });
         Grid.SetColumn(textes, 1);
