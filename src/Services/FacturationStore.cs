@@ -241,12 +241,8 @@ public sealed partial class FacturationStore : ObservableObject
             if (doc is null) return null;
 
             // Copie les lignes (réutilise celles de la source, sinon recharge)
-            ErrorMessage = null;
-            var lignesSource = source.Lignes.Count > 0 ? source.Lignes : await ChargerLignesAsync(source.Id);
-            if (lignesSource.Count > 0) await EnregistrerLignesAsync(doc.Id, lignesSource);
-            // Lines that could not be read or written leave an invoice without them: it is
-            // removed and the failure reported, with the lines' own message.
-            if (ErrorMessage != null) { await SupprimerAsync(doc.Id); return null; }
+            var lignesSource = await CopierLignesAsync(source, doc.Id);
+            if (lignesSource is null) return null;
 
             doc.Type = "Facture";
             doc.Statut = "Brouillon";
@@ -259,6 +255,20 @@ public sealed partial class FacturationStore : ObservableObject
             ErrorMessage = "Erreur: " + ex.Message;
             return null;
         }
+    }
+
+    /// <summary>
+    /// Copies the source's lines onto a new invoice or copy. Lines that could not be read or
+    /// written leave it without them: it is removed, and null returned with the lines' own message.
+    /// </summary>
+    private async Task<List<LigneDocument>?> CopierLignesAsync(DocumentFacturationSupabase source, string docId)
+    {
+        ErrorMessage = null;
+        var lignesSource = source.Lignes.Count > 0 ? source.Lignes : await ChargerLignesAsync(source.Id);
+        if (lignesSource.Count > 0) await EnregistrerLignesAsync(docId, lignesSource);
+        if (ErrorMessage == null) return lignesSource;
+        await SupprimerAsync(docId);
+        return null;
     }
 
     public async Task<DocumentFacturationSupabase?> DupliquerAsync(DocumentFacturationSupabase source)
@@ -290,11 +300,8 @@ public sealed partial class FacturationStore : ObservableObject
             var doc = docs.FirstOrDefault();
             if (doc is null) return null;
 
-            ErrorMessage = null;
-            var lignesSource = source.Lignes.Count > 0 ? source.Lignes : await ChargerLignesAsync(source.Id);
-            if (lignesSource.Count > 0) await EnregistrerLignesAsync(doc.Id, lignesSource);
-            // As for a conversion: a copy whose lines were not saved is removed, and reported.
-            if (ErrorMessage != null) { await SupprimerAsync(doc.Id); return null; }
+            var lignesSource = await CopierLignesAsync(source, doc.Id);
+            if (lignesSource is null) return null;
 
             doc.Type = source.Type;
             doc.Statut = "Brouillon";
