@@ -31,11 +31,9 @@ namespace LanmeZa.Services
         [ObservableProperty] private string errorMessage;
 
         /// <summary>
-        /// Set once the full list has been read; later calls for the same cabinet reuse the copy in
-        /// memory instead of reading again.
+        /// The cabinet whose full list has been read; later calls for the same cabinet reuse the copy
+        /// in memory instead of reading again, and another one signed in reads its own.
         /// </summary>
-        private bool _transactionsChargees;
-        /// <summary>The cabinet whose list is in memory: another one signed in reads its own.</summary>
         private string? _cabinetTransactions;
 
         private BanqueStore() { }
@@ -172,7 +170,7 @@ namespace LanmeZa.Services
         private async Task ChargerToutesTransactionsAsync()
         {
             var cabinetId = AuthManager.Shared.CabinetId;
-            if (_transactionsChargees && _cabinetTransactions == cabinetId)
+            if (_cabinetTransactions == cabinetId)
                 return;
 
             // Without a cabinet nothing is read, so the next call with one reads its list.
@@ -184,7 +182,6 @@ namespace LanmeZa.Services
 
             _toutesTransactions.Clear();
             _toutesTransactions.AddRange(transactions);
-            _transactionsChargees = true;
             _cabinetTransactions = cabinetId;
         }
 
