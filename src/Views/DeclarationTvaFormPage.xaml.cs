@@ -91,12 +91,14 @@ public sealed partial class DeclarationTvaFormPage : Page
     /// Accepts comma or dot decimals and spaces between thousands; text that does not parse
     /// counts as 0, so "1 200,50" minus "200,5" shows 1000.00 and a negative result means a credit.
     /// </summary>
+    private static double LireMontant(string texte) =>
+        double.TryParse(texte.Replace(",", ".").Replace(" ", ""),
+            NumberStyles.Any, CultureInfo.InvariantCulture, out var montant) ? montant : 0;
+
     private void UpdateTvaAPayer()
     {
-        var collectee = double.TryParse(TvaCollecteeBox.Text.Replace(",", ".").Replace(" ", ""),
-            NumberStyles.Any, CultureInfo.InvariantCulture, out var c) ? c : 0;
-        var deductible = double.TryParse(TvaDeductibleBox.Text.Replace(",", ".").Replace(" ", ""),
-            NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0;
+        var collectee = LireMontant(TvaCollecteeBox.Text);
+        var deductible = LireMontant(TvaDeductibleBox.Text);
         TvaAPayerText.Text = $"TVA à payer : {(collectee - deductible).ToString("F2", CultureInfo.InvariantCulture)} €";
     }
 
@@ -116,10 +118,8 @@ public sealed partial class DeclarationTvaFormPage : Page
         var echeance = DateEcheancePicker.Date?.DateTime ?? DateTime.Now;
 
         // Same parsing as the live total, so the saved amounts match what was displayed.
-        var tvaCollectee = double.TryParse(TvaCollecteeBox.Text.Replace(",", ".").Replace(" ", ""),
-            NumberStyles.Any, CultureInfo.InvariantCulture, out var tc) ? tc : 0;
-        var tvaDeductible = double.TryParse(TvaDeductibleBox.Text.Replace(",", ".").Replace(" ", ""),
-            NumberStyles.Any, CultureInfo.InvariantCulture, out var td) ? td : 0;
+        var tvaCollectee = LireMontant(TvaCollecteeBox.Text);
+        var tvaDeductible = LireMontant(TvaDeductibleBox.Text);
 
         // Disabled while the store call runs, so a second click cannot save the declaration twice.
         var bouton = (Button)sender;
